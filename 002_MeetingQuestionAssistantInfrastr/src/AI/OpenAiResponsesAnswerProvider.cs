@@ -214,7 +214,7 @@ public sealed class OpenAiResponsesAnswerProvider :
             builder.AppendLine($"Requested answer components: {string.Join("; ", request.RequestedSubtopics)}");
         }
 
-        builder.AppendLine($"Question classification: {(request.QuestionKind == QuestionKind.FollowUp ? "follow-up" : "standalone")}");
+        builder.AppendLine($"Question classification: {(request.QuestionKind == QuestionKind.CandidateFollowUp ? "follow-up" : "standalone")}");
         if (!string.IsNullOrWhiteSpace(request.LinkedQuestionText))
         {
             builder.AppendLine($"Linked previous question: {request.LinkedQuestionText}");

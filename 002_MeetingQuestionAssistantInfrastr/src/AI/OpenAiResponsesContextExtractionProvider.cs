@@ -126,9 +126,9 @@ public sealed class OpenAiResponsesContextExtractionProvider : IContextCandidate
 
     private object CreatePayload(ContextImportRequest request)
     {
-        // Any source kind other than Resume is treated as a job description: role categories and
+        // Any source kind other than ResumeText is treated as a job description: role categories and
         // role_context.
-        var resumeMode = request.SourceKind == ContextImportSourceKind.Resume;
+        var resumeMode = request.SourceKind == ContextImportSourceKind.ResumeText;
         var categories = resumeMode
             ? new[] { "WorkExperience", "Education", "Project", "Skill" }
             : new[] { "TargetRole", "TargetCompany", "RoleRequirement" };
@@ -189,7 +189,7 @@ public sealed class OpenAiResponsesContextExtractionProvider : IContextCandidate
 
     private static string BuildInstructions(ContextImportSourceKind sourceKind)
     {
-        if (sourceKind == ContextImportSourceKind.Resume)
+        if (sourceKind == ContextImportSourceKind.ResumeText)
         {
             return string.Join(Environment.NewLine, new[]
             {

@@ -178,7 +178,7 @@ IDs are stable identifiers paired with their canonical question and variations; 
                 Strings(root, "key_intent_terms"),
                 Strings(root, "missing_or_conflicting_intent_terms"));
         }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException or ArgumentException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or ArgumentException or KeyNotFoundException)
         {
             return PreparedAnswerSemanticDecision.NoMatch(
                 "malformed-output",
@@ -196,7 +196,7 @@ IDs are stable identifiers paired with their canonical question and variations; 
     {
         var value = root.GetProperty(name);
         // A JSON null gives null, and a missing property makes GetProperty throw
-        // KeyNotFoundException, which the caller's catch filter does not take.
+        // KeyNotFoundException, which the caller turns into the malformed-output result.
         return value.ValueKind == JsonValueKind.Null ? null : value.GetString();
     }
 
@@ -213,8 +213,8 @@ IDs are stable identifiers paired with their canonical question and variations; 
 
         foreach (var item in output.EnumerateArray())
         {
-            // Every output item is assumed to have a content array, and one without it throws
-            // KeyNotFoundException.
+            // Every output item is assumed to have a content array; one without it throws
+            // KeyNotFoundException, which the caller turns into the malformed-output result.
             foreach (var content in item.GetProperty("content").EnumerateArray())
             {
                 if (content.TryGetProperty("type", out var type) &&

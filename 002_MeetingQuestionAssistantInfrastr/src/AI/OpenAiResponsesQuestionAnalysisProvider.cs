@@ -128,7 +128,7 @@ Never invent facts about the candidate. Use low confidence when evidence is insu
                 root.GetProperty("reason").GetString()?.Trim() ?? "No reason supplied.",
                 root.GetProperty("evidence").GetString()?.Trim() ?? string.Empty);
         }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException)
         {
             return QuestionAnalysisResult.Failure("Malformed structured question analysis (" + ex.Message + ").");
         }

@@ -115,11 +115,11 @@ public sealed class WindowsAudioDeviceService : IAudioDeviceService, IDisposable
     }
 
     /// <summary>
-    /// Every kind other than SystemOutput maps to Capture, so new source kinds default to
+    /// Every kind other than RemoteMeetingAudio maps to Capture, so new source kinds default to
     /// microphone endpoints.
     /// </summary>
     internal static DataFlow ToDataFlow(AudioSourceKind sourceKind) =>
-        sourceKind != AudioSourceKind.SystemOutput
+        sourceKind != AudioSourceKind.RemoteMeetingAudio
             ? DataFlow.Capture
             : DataFlow.Render;
 
@@ -131,8 +131,8 @@ public sealed class WindowsAudioDeviceService : IAudioDeviceService, IDisposable
     {
         return dataFlow switch
         {
-            DataFlow.Render => AudioSourceKind.SystemOutput,
-            DataFlow.Capture => AudioSourceKind.Microphone,
+            DataFlow.Render => AudioSourceKind.RemoteMeetingAudio,
+            DataFlow.Capture => AudioSourceKind.LocalMicrophone,
             _ => null
         };
     }
@@ -191,7 +191,7 @@ public sealed class WindowsAudioDeviceService : IAudioDeviceService, IDisposable
     }
 
     private static string DescribeSource(AudioSourceKind sourceKind) =>
-        sourceKind != AudioSourceKind.SystemOutput ? "microphone" : "output";
+        sourceKind != AudioSourceKind.RemoteMeetingAudio ? "microphone" : "output";
 
     private sealed class NotificationClient : IMMNotificationClient
     {
@@ -210,7 +210,7 @@ public sealed class WindowsAudioDeviceService : IAudioDeviceService, IDisposable
         {
             _owner.PublishDeviceChanged(
                 null,
-                AudioDeviceNotificationType.StateChanged,
+                AudioDeviceNotificationType.DeviceStateChanged,
                 deviceId,
                 $"Device state changed: {newState}");
         }

@@ -111,6 +111,9 @@ public sealed class WinSqliteMeetingDataStore : IMeetingDataStore
         // A session cannot hold two items with the same sequence number. An insert with a new id
         // but a reused sequence fails instead of being merged.
         connection.Execute("CREATE UNIQUE INDEX IF NOT EXISTS idx_history_item_session_sequence ON meeting_history_items(session_id, sequence_number)");
+        // A live start's configuration and its transcript session, keyed by the live session id.
+        connection.Execute("CREATE TABLE IF NOT EXISTS meeting_history_records (session_id TEXT PRIMARY KEY, interview_profile_id TEXT, started_at_utc TEXT NOT NULL, settings TEXT NOT NULL)");
+        connection.Execute("CREATE TABLE IF NOT EXISTS transcript_sessions (session_id TEXT PRIMARY KEY, interview_profile_id TEXT, session_type TEXT NOT NULL, started_at_utc TEXT NOT NULL, source TEXT NOT NULL, audio_source TEXT NOT NULL, uses_continuous_vad INTEGER NOT NULL)");
         MigrateObsoleteDefaultProfile(connection);
         return Task.CompletedTask;
     }
@@ -260,7 +263,7 @@ WHERE enabled = 1 AND (scope = 'Reusable' OR (scope = 'InterviewProfile' AND mee
         return Task.FromResult(_preparedAnswerMatcher.FindBestMatch(questionText,entries,options));
     }
 
-    public Task<IReadOnlyList<PreparedAnswer>> ListPreparedAnswersAsync(string meetingProfileId, bool includeAllProfiles=false, CancellationToken cancellationToken=default)
+    public Task<IReadOnlyList<PreparedAnswer>> ListPreparedAnswersAsync(string? meetingProfileId, bool includeAllProfiles=false, CancellationToken cancellationToken=default)
     { cancellationToken.ThrowIfCancellationRequested(); using var c=WinSqliteConnection.Open(_databasePath); var sql=includeAllProfiles?"SELECT id, scope, meeting_profile_id, question_text, answer_text, category, tags, enabled, created_at_utc, updated_at_utc FROM saved_questions ORDER BY updated_at_utc DESC":"SELECT id, scope, meeting_profile_id, question_text, answer_text, category, tags, enabled, created_at_utc, updated_at_utc FROM saved_questions WHERE scope='Reusable' OR (scope='InterviewProfile' AND meeting_profile_id=?) ORDER BY updated_at_utc DESC"; using var s=includeAllProfiles? c.Prepare(sql):c.Prepare(sql,meetingProfileId); var outItems=new List<PreparedAnswer>(); while(s.Step()==WinSqliteStepResult.Row){var id=s.ColumnText(0);outItems.Add(new PreparedAnswer(id,Enum.TryParse<PreparedAnswerScope>(s.ColumnText(1),out var scope)?scope:PreparedAnswerScope.InterviewProfile,s.ColumnTextOrNull(2),s.ColumnText(3),s.ColumnText(4),s.ColumnText(5),DeserializeStringArray(s.ColumnText(6)),s.ColumnInt(7)!=0,ParseTimestamp(s.ColumnText(8))??DateTimeOffset.MinValue,ParseTimestamp(s.ColumnText(9))??DateTimeOffset.MinValue,ListPreparedAnswerVariations(c,id)));} return Task.FromResult<IReadOnlyList<PreparedAnswer>>(outItems); }
 
     public Task UpsertPreparedAnswerAsync(PreparedAnswerUpsert entry, CancellationToken cancellationToken=default)
@@ -278,7 +281,7 @@ c.Execute("DELETE FROM prepared_answer_variations WHERE prepared_answer_id=?",id
     { cancellationToken.ThrowIfCancellationRequested(); using var c=WinSqliteConnection.Open(_databasePath); c.Execute("BEGIN IMMEDIATE"); try{c.Execute("DELETE FROM prepared_answer_variations WHERE prepared_answer_id=?",id);c.Execute("DELETE FROM saved_questions WHERE id=?",id);c.Execute("COMMIT");}catch{try{c.Execute("ROLLBACK");}catch{} throw;} return Task.CompletedTask; }
 
     public Task<IReadOnlyList<PersonalContextEntry>> ListPersonalContextEntriesAsync(
-        string meetingProfileId,
+        string? meetingProfileId,
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -417,7 +420,7 @@ c.Execute("DELETE FROM prepared_answer_variations WHERE prepared_answer_id=?",id
     /// All entries for every profile and scope are loaded. Choosing which ones apply to the request
     /// is done by the retriever.
     /// </summary>
-    public async Task<PersonalContextRetrievalResult?> RetrievePersonalContextAsync(
+    public async Task<PersonalContextRetrievalResult> RetrievePersonalContextAsync(
         PersonalContextRetrievalRequest request,
         CancellationToken cancellationToken = default)
     {
@@ -484,6 +487,26 @@ c.Execute("DELETE FROM prepared_answer_variations WHERE prepared_answer_id=?",id
         return Task.FromResult<MeetingHistorySessionDetail?>(new MeetingHistorySessionDetail(session, records));
     }
 
+    public Task CreateMeetingHistoryRecordAsync(MeetingHistoryStartRequest request, CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        using var connection = WinSqliteConnection.Open(_databasePath);
+        // As with the history session, the first start of a session id wins.
+        connection.Execute("INSERT OR IGNORE INTO meeting_history_records (session_id, interview_profile_id, started_at_utc, settings) VALUES (?, ?, ?, ?)",
+            request.SessionId, request.InterviewProfileId, request.StartedAtUtc.ToString("O"), JsonSerializer.Serialize(request));
+        return Task.CompletedTask;
+    }
+
+    public Task StartTranscriptSessionAsync(TranscriptSessionRecord session, CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        using var connection = WinSqliteConnection.Open(_databasePath);
+        // A restart of the same session replaces the row, since its audio source may have changed.
+        connection.Execute("INSERT OR REPLACE INTO transcript_sessions (session_id, interview_profile_id, session_type, started_at_utc, source, audio_source, uses_continuous_vad) VALUES (?, ?, ?, ?, ?, ?, ?)",
+            session.SessionId, session.InterviewProfileId, session.SessionType, session.StartedAtUtc.ToString("O"), session.Source, session.AudioSource, session.UsesContinuousVoiceActivityDetection);
+        return Task.CompletedTask;
+    }
+
     public Task DeleteMeetingHistorySessionAsync(string sessionId, CancellationToken cancellationToken = default) => DeleteHistoryAsync(sessionId, false, cancellationToken);
     public Task DeleteAllMeetingHistoryAsync(CancellationToken cancellationToken = default) => DeleteHistoryAsync(null, true, cancellationToken);
 
@@ -498,7 +521,7 @@ c.Execute("DELETE FROM prepared_answer_variations WHERE prepared_answer_id=?",id
         connection.Execute("BEGIN IMMEDIATE");
         try
         {
-            if (all) { connection.Execute("DELETE FROM meeting_history_items"); connection.Execute("DELETE FROM meeting_history_sessions"); }
+            if (all) { connection.Execute("DELETE FROM meeting_history_items"); connection.Execute("DELETE FROM meeting_history_sessions"); connection.Execute("DELETE FROM meeting_history_records"); connection.Execute("DELETE FROM transcript_sessions"); }
             else { connection.Execute("DELETE FROM meeting_history_items WHERE session_id=?", id); connection.Execute("DELETE FROM meeting_history_sessions WHERE id=?", id); }
             connection.Execute("COMMIT");
             return Task.CompletedTask;
