@@ -1,0 +1,9 @@
+namespace MeetingQuestionAssistant.Core.Models;
+
+public enum GuidedOnboardingState
+{
+    NotStarted,
+    Questioning,
+    Completed,
+    Cancelled
+}
