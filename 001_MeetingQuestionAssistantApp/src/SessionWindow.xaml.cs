@@ -54,13 +54,13 @@ public partial class SessionWindow : Window
             // Apply still runs with protection off, so that the outcome is recorded either way.
             _viewModel.RecordCaptureProtectionResult(
                 _captureProtectionSession.Apply(_windowHandle, protectionRequested: false),
-                hostControlPresent: _windowHandle != IntPtr.Zero);
+                handleAvailable: _windowHandle != IntPtr.Zero);
             return;
         }
 
         var result = _captureProtectionSession.Apply(_windowHandle, protectionRequested: true);
         _protectionApplied = result.IsApplied;
-        _viewModel.RecordCaptureProtectionResult(result, hostControlPresent: _windowHandle != IntPtr.Zero);
+        _viewModel.RecordCaptureProtectionResult(result, handleAvailable: _windowHandle != IntPtr.Zero);
         if (result.Win32ErrorCode is { } errorCode)
         {
             _logger.LogWarning(

@@ -1,5 +1,16 @@
 namespace MeetingQuestionAssistant.App.Services;
 
+/// <summary>Per-user settings plus named secrets kept apart from them.</summary>
+public interface IRuntimeConfigurationStore
+{
+    RuntimeConfiguration Load();
+    void Save(RuntimeConfiguration configuration);
+    bool HasCredential(string name);
+    string? LoadCredential(string name);
+    void SaveCredential(string name, string value);
+    void RemoveCredential(string name);
+}
+
 /// <summary>
 /// Settings persisted as JSON; parameters after MicrophoneUsesSystemDefault are optional so older
 /// files missing them still load with these defaults.

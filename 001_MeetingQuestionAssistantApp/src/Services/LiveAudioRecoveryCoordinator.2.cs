@@ -32,8 +32,8 @@ public sealed class LiveAudioRecoveryCoordinator : IAsyncDisposable
     private bool _active;
     private readonly Dictionary<AudioSourceKind, Domain> _domains = new()
     {
-        [AudioSourceKind.Remote] = new(AudioSourceKind.Remote),
-        [AudioSourceKind.Microphone] = new(AudioSourceKind.Microphone)
+        [AudioSourceKind.RemoteMeetingAudio] = new(AudioSourceKind.RemoteMeetingAudio),
+        [AudioSourceKind.LocalMicrophone] = new(AudioSourceKind.LocalMicrophone)
     };
 
     public LiveAudioRecoveryCoordinator(
@@ -62,8 +62,8 @@ public sealed class LiveAudioRecoveryCoordinator : IAsyncDisposable
         // The linked source lets StopAsync cancel debounce timers and recoveries without
         // cancelling the caller's token.
         _sessionCancellation = CancellationTokenSource.CreateLinkedTokenSource(sessionCancellation);
-        Configure(_domains[AudioSourceKind.Remote], remoteSelection, remoteOptions);
-        Configure(_domains[AudioSourceKind.Microphone], microphoneSelection, microphoneOptions);
+        Configure(_domains[AudioSourceKind.RemoteMeetingAudio], remoteSelection, remoteOptions);
+        Configure(_domains[AudioSourceKind.LocalMicrophone], microphoneSelection, microphoneOptions);
         _devices.DevicesChanged += OnDevicesChanged;
         _capture.CaptureChanged += OnCaptureChanged;
         // This is set last, so events that arrive before both domains are configured are ignored.

@@ -24,7 +24,7 @@ public sealed class ContextImportCandidateViewModel(CandidatePersonalContextEntr
     public string Content => _candidate.Content;
     public string Tags => string.Join(", ", _candidate.Tags);
     public string Source => _candidate.SourceDescription;
-    public string Scope => _candidate.Scope == PersonalContextScope.General
+    public string Scope => _candidate.Scope == PersonalContextScope.Reusable
         ? "Reusable"
         : "Selected profile";
     /// <summary>

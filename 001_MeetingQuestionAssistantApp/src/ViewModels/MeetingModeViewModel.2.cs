@@ -1,26 +1,14 @@
 #nullable enable
 using System.Collections.ObjectModel;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
-using System.Text.Json;
 using System.Threading;
-using System.Windows;
 using System.Windows.Threading;
 using MeetingQuestionAssistant.App.Services;
-using MeetingQuestionAssistant.App.Updates;
-using MeetingQuestionAssistant.Core.Domain;
-using System.Security.Cryptography;
 using MeetingQuestionAssistant.Core.Abstractions;
 using MeetingQuestionAssistant.Core.Models;
 using MeetingQuestionAssistant.Core.Simulation;
 using MeetingQuestionAssistant.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using DbContextCostOptions = MeetingQuestionAssistant.Infrastructure.Persistence.ContextCostOptions;
-using DbRemoteAudioAmbientRejection = MeetingQuestionAssistant.Infrastructure.Persistence.RemoteAudioAmbientRejection;
-using DbRemoteAudioNoisePolicy = MeetingQuestionAssistant.Infrastructure.Persistence.RemoteAudioNoisePolicy;
-using DbVadCalibrationStatus = MeetingQuestionAssistant.Infrastructure.Persistence.VadCalibrationStatus;
-using DbVadPolicyVersion = MeetingQuestionAssistant.Infrastructure.Persistence.VadPolicyVersion;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
 
@@ -262,7 +250,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         SavePreparedAnswerCommand = new AsyncRelayCommand(SavePreparedAnswerAsync);
         DeletePreparedAnswerCommand = new AsyncRelayCommand(DeletePreparedAnswerAsync);
         RefreshPreparedAnswersCommand = new AsyncRelayCommand(RefreshPreparedAnswersAsync);
-        TestPreparedQuestionCommand = new AsyncRelayCommand(TestPreparedQuestionAsync);
+        TestPreparedQuestionCommand = new AsyncRelayCommand(RunPreparedAnswerTestAsync);
         ExtractContextCandidatesCommand = new AsyncRelayCommand(ExtractContextCandidatesAsync);
         SelectResumeFileCommand = new RelayCommand(SelectResumeFile);
         ImportResumeFileCommand = new AsyncRelayCommand(ImportResumeFileAsync);

@@ -1,21 +1,9 @@
-using Microsoft.Win32;
-using MeetingQuestionAssistant.App.Services;
-using MeetingQuestionAssistant.Core.Abstractions;
 using MeetingQuestionAssistant.Core.Models;
-using MeetingQuestionAssistant.Core.Orchestration;
-using MeetingQuestionAssistant.Core.SourceCode;
-using MeetingQuestionAssistant.Core.Storage;
-using MeetingQuestionAssistant.Infrastructure.Grounding;
-using MeetingQuestionAssistant.Infrastructure.Providers;
-using MeetingQuestionAssistant.Infrastructure.SourceCode;
-using MeetingQuestionAssistant.Infrastructure.Storage;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Media;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
@@ -649,23 +637,23 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     /// </summary>
     public int ProfileCreationStepNumber => ProfileCreationStep switch
     {
-        InterviewProfileStep.Details => 1,
+        InterviewProfileStep.CompanyRole => 1,
         InterviewProfileStep.Resume => 2,
         InterviewProfileStep.JobDescription => 3,
-        InterviewProfileStep.Analyze => 4,
+        InterviewProfileStep.Analysis => 4,
         InterviewProfileStep.Review => 5,
-        InterviewProfileStep.Preferences => 6,
+        InterviewProfileStep.AnswerLength => 6,
         _ => 7
     };
 
     public string ProfileCreationStepTitle => ProfileCreationStep switch
     {
-        InterviewProfileStep.Details => "Interview details",
+        InterviewProfileStep.CompanyRole => "Interview details",
         InterviewProfileStep.JobDescription => "Add job description (optional)",
         InterviewProfileStep.Resume => "Add resume (optional)",
-        InterviewProfileStep.Analyze => "Extract context (optional)",
+        InterviewProfileStep.Analysis => "Extract context (optional)",
         InterviewProfileStep.Review => "Review extracted information",
-        InterviewProfileStep.Preferences => "Answer preferences",
+        InterviewProfileStep.AnswerLength => "Answer preferences",
         _ => "Profile ready"
     };
 
@@ -674,8 +662,8 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     /// </summary>
     public string ProfileCreationNextLabel => ProfileCreationStep switch
     {
-        InterviewProfileStep.Analyze => "Analyze",
-        InterviewProfileStep.Ready => "Create Profile",
+        InterviewProfileStep.Analysis => "Analyze",
+        InterviewProfileStep.Complete => "Create Profile",
         _ => "Next"
     };
 
@@ -761,19 +749,19 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         ? "No job description file selected."
         : Path.GetFileName(_draftJobDescriptionFilePath);
 
-    public bool IsProfileDetailsStep => ProfileCreationStep == InterviewProfileStep.Details;
+    public bool IsProfileDetailsStep => ProfileCreationStep == InterviewProfileStep.CompanyRole;
 
     public bool IsProfileJobDescriptionStep => ProfileCreationStep == InterviewProfileStep.JobDescription;
 
     public bool IsProfileResumeStep => ProfileCreationStep == InterviewProfileStep.Resume;
 
-    public bool IsProfileAnalyzeStep => ProfileCreationStep == InterviewProfileStep.Analyze;
+    public bool IsProfileAnalyzeStep => ProfileCreationStep == InterviewProfileStep.Analysis;
 
     public bool IsProfileReviewStep => ProfileCreationStep == InterviewProfileStep.Review;
 
-    public bool IsProfilePreferencesStep => ProfileCreationStep == InterviewProfileStep.Preferences;
+    public bool IsProfilePreferencesStep => ProfileCreationStep == InterviewProfileStep.AnswerLength;
 
-    public bool IsProfileReadyStep => ProfileCreationStep == InterviewProfileStep.Ready;
+    public bool IsProfileReadyStep => ProfileCreationStep == InterviewProfileStep.Complete;
 
     public string DraftProfileSummary => $"{DraftCompany} — {DraftRole}{Environment.NewLine}Job description: {(string.IsNullOrWhiteSpace(DraftJobDescription) ? "Missing" : "Ready")}{Environment.NewLine}Submitted resume: {(string.IsNullOrWhiteSpace(_draftResumeFilePath) ? "Missing" : Path.GetFileName(_draftResumeFilePath))}{Environment.NewLine}Answer length: {DraftAnswerLengthPreference}";
 

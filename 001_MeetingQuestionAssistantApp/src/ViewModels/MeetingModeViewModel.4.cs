@@ -1,11 +1,7 @@
 using System.IO;
 using System.Linq;
-using System.Windows.Threading;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using MeetingQuestionAssistant.App.Services;
 using MeetingQuestionAssistant.Core.Models;
-using Microsoft.Win32;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
 
@@ -340,7 +336,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
                 // Scope is kept as one of two fixed labels; the two radio-style booleans and the
                 // description below all compare against these exact strings, so they must stay in
                 // step.
-                SelectedPreparedScope = value.Scope == PreparedAnswerScope.AllProfiles ? "All interviews" : "This interview";
+                SelectedPreparedScope = value.Scope == PreparedAnswerScope.Reusable ? "All interviews" : "This interview";
                 PreparedVariationsText = string.Join(
                     Environment.NewLine,
                     value.Variations.Select(x => x.VariationText));
@@ -714,10 +710,10 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     {
         try
         {
-            var meetingDevices = await _audioDeviceService.ListDevicesAsync(AudioSourceKind.MeetingAudio);
-            var microphoneDevices = await _audioDeviceService.ListDevicesAsync(AudioSourceKind.Microphone);
-            var defaultMeetingDevice = await _audioDeviceService.ResolveDefaultDeviceAsync(AudioSourceKind.MeetingAudio);
-            var defaultMicrophoneDevice = await _audioDeviceService.ResolveDefaultDeviceAsync(AudioSourceKind.Microphone);
+            var meetingDevices = await _audioDeviceService.ListDevicesAsync(AudioSourceKind.RemoteMeetingAudio);
+            var microphoneDevices = await _audioDeviceService.ListDevicesAsync(AudioSourceKind.LocalMicrophone);
+            var defaultMeetingDevice = await _audioDeviceService.ResolveDefaultDeviceAsync(AudioSourceKind.RemoteMeetingAudio);
+            var defaultMicrophoneDevice = await _audioDeviceService.ResolveDefaultDeviceAsync(AudioSourceKind.LocalMicrophone);
             _hasDefaultMeetingAudioDevice = defaultMeetingDevice is not null;
             _hasDefaultMicrophoneDevice = defaultMicrophoneDevice is not null;
             _resolvedDefaultMeetingAudioDisplay = defaultMeetingDevice?.DisplayName ?? string.Empty;
@@ -764,8 +760,8 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             // hand.
             OnPropertyChanged(nameof(SelectedMeetingAudioDeviceDisplay));
             OnPropertyChanged(nameof(SelectedMicrophoneDeviceDisplay));
-            ApplyAudioSnapshot(_audioCaptureService.GetSnapshot(AudioSourceKind.MeetingAudio));
-            ApplyAudioSnapshot(_audioCaptureService.GetSnapshot(AudioSourceKind.Microphone));
+            ApplyAudioSnapshot(_audioCaptureService.GetSnapshot(AudioSourceKind.RemoteMeetingAudio));
+            ApplyAudioSnapshot(_audioCaptureService.GetSnapshot(AudioSourceKind.LocalMicrophone));
         }
         catch (Exception ex)
         {
@@ -790,7 +786,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // the other source.
         if (SelectedMeetingAudioDevice is not null)
         {
-            startMessages.Add(await StartSelectedAudioAsync(AudioSourceKind.MeetingAudio, SelectedMeetingAudioDevice));
+            startMessages.Add(await StartSelectedAudioAsync(AudioSourceKind.RemoteMeetingAudio, SelectedMeetingAudioDevice));
         }
         else
         {
@@ -799,7 +795,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
         if (SelectedMicrophoneDevice is not null)
         {
-            startMessages.Add(await StartSelectedAudioAsync(AudioSourceKind.Microphone, SelectedMicrophoneDevice));
+            startMessages.Add(await StartSelectedAudioAsync(AudioSourceKind.LocalMicrophone, SelectedMicrophoneDevice));
         }
         else
         {
@@ -825,12 +821,12 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
         // The microphone options are copied from the meeting options with only the source changed,
         // so both share the same speech settings.
-        var options = CreateSpeechOptions(AudioSourceKind.MeetingAudio);
+        var options = CreateSpeechOptions(AudioSourceKind.RemoteMeetingAudio);
         var messages = new List<string>();
-        messages.Add(await StartSelectedTranscriptionAsync(AudioSourceKind.MeetingAudio, options));
+        messages.Add(await StartSelectedTranscriptionAsync(AudioSourceKind.RemoteMeetingAudio, options));
         messages.Add(await StartSelectedTranscriptionAsync(
-            AudioSourceKind.Microphone,
-            options with { SourceKind = AudioSourceKind.Microphone }));
+            AudioSourceKind.LocalMicrophone,
+            options with { SourceKind = AudioSourceKind.LocalMicrophone }));
         SpeechToTextStatus = string.Join(" ", messages);
     }
 
@@ -839,8 +835,8 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // The status of both sources is read again after stopping so the view shows their final
         // state.
         await _audioTranscriptionService.StopAllAsync();
-        ApplyTranscriptionSnapshot(_audioTranscriptionService.GetSnapshot(AudioSourceKind.MeetingAudio));
-        ApplyTranscriptionSnapshot(_audioTranscriptionService.GetSnapshot(AudioSourceKind.Microphone));
+        ApplyTranscriptionSnapshot(_audioTranscriptionService.GetSnapshot(AudioSourceKind.RemoteMeetingAudio));
+        ApplyTranscriptionSnapshot(_audioTranscriptionService.GetSnapshot(AudioSourceKind.LocalMicrophone));
         SpeechToTextStatus = "Speech-to-text stopped.";
     }
 }

@@ -1,29 +1,8 @@
-using System.ComponentModel;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Threading;
-using MeetingQuestionAssistant.App.Infrastructure;
-using MeetingQuestionAssistant.Core.Abstractions;
-using MeetingQuestionAssistant.Core.Audio;
-using MeetingQuestionAssistant.Core.Configuration;
-using MeetingQuestionAssistant.Core.Engine;
-using MeetingQuestionAssistant.Core.Integrations.Windows;
 using MeetingQuestionAssistant.Core.Models;
-using MeetingQuestionAssistant.Core.Questions;
-using MeetingQuestionAssistant.Core.Responses;
 using MeetingQuestionAssistant.Core.Services;
-using MeetingQuestionAssistant.Core.Simulation;
-using MeetingQuestionAssistant.Core.SpeechRecognition;
-using MeetingQuestionAssistant.Infrastructure.Audio;
-using MeetingQuestionAssistant.Infrastructure.Hotkeys;
-using MeetingQuestionAssistant.Infrastructure.Logging;
-using MeetingQuestionAssistant.Infrastructure.Sqlite;
-using MeetingQuestionAssistant.Infrastructure.SpeechRecognition;
-using MeetingQuestionAssistant.Infrastructure.Transcription;
 using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
 
@@ -95,20 +74,20 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     /// <summary>Returns to the previous guided profile step while preserving the current draft.</summary>
     public void ProfileCreationBack()
     {
-        if (!IsCreatingProfile || ProfileCreationStep == InterviewProfileStep.Company)
+        if (!IsCreatingProfile || ProfileCreationStep == InterviewProfileStep.CompanyRole)
         {
             return;
         }
 
         ProfileCreationStep = ProfileCreationStep switch
         {
-            InterviewProfileStep.Resume => InterviewProfileStep.Company,
+            InterviewProfileStep.Resume => InterviewProfileStep.CompanyRole,
             InterviewProfileStep.JobDescription => InterviewProfileStep.Resume,
             InterviewProfileStep.Analysis => InterviewProfileStep.JobDescription,
             InterviewProfileStep.Review => InterviewProfileStep.Analysis,
             InterviewProfileStep.AnswerLength => InterviewProfileStep.Review,
             InterviewProfileStep.Complete => InterviewProfileStep.AnswerLength,
-            _ => InterviewProfileStep.Company
+            _ => InterviewProfileStep.CompanyRole
         };
 
         ProfileCreationStatus = "Review this step, then continue.";
@@ -202,7 +181,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             return;
         }
 
-        if (ProfileCreationStep == InterviewProfileStep.Company)
+        if (ProfileCreationStep == InterviewProfileStep.CompanyRole)
         {
             if (string.IsNullOrWhiteSpace(DraftCompany))
             {
@@ -224,7 +203,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
         ProfileCreationStep = ProfileCreationStep switch
         {
-            InterviewProfileStep.Company => InterviewProfileStep.Resume,
+            InterviewProfileStep.CompanyRole => InterviewProfileStep.Resume,
             InterviewProfileStep.Resume => InterviewProfileStep.JobDescription,
             InterviewProfileStep.JobDescription => InterviewProfileStep.Analysis,
             InterviewProfileStep.Analysis => InterviewProfileStep.Review,
@@ -319,11 +298,11 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             {
                 ContextImportResult jobResult = await contextImport.ExtractCandidatesAsync(
                     new ContextImportRequest(
-                        ContextImportSourceKind.FileText,
+                        ContextImportSourceKind.JobDescriptionText,
                         DraftJobDescription,
                         $"Job description for {DraftCompany} \u2014 {DraftRole}",
                         _profileDraft.Id,
-                        PersonalContextScope.MeetingProfile),
+                        PersonalContextScope.InterviewProfile),
                     token);
                 if (!jobResult.IsSuccess)
                 {
@@ -338,11 +317,11 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             {
                 ContextImportResult resumeResult = await contextImport.ExtractCandidatesAsync(
                     new ContextImportRequest(
-                        ContextImportSourceKind.Resume,
+                        ContextImportSourceKind.ResumeText,
                         resume.Text,
                         $"Submitted resume: {resume.FileName}",
                         _profileDraft.Id,
-                        PersonalContextScope.MeetingProfile),
+                        PersonalContextScope.InterviewProfile),
                     token);
                 if (!resumeResult.IsSuccess)
                 {
@@ -389,7 +368,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     /// <summary>Approves selected draft-profile candidates during guided setup.</summary>
     public void ApproveProfileCandidates()
     {
-        foreach (var candidate in ContextImportCandidates.Where(x => x.IsSelected && x.Candidate.ReviewState == CandidateReviewState.Pending))
+        foreach (var candidate in ContextImportCandidates.Where(x => x.IsSelected && x.Candidate.ReviewState == CandidateReviewState.Unapproved))
         {
             candidate.Replace(candidate.Candidate with { ReviewState = CandidateReviewState.Approved });
         }
@@ -400,7 +379,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     /// <summary>Rejects selected draft-profile candidates so they are not added to personal context.</summary>
     public void RejectProfileCandidates()
     {
-        foreach (var candidate in ContextImportCandidates.Where(x => x.IsSelected && x.Candidate.ReviewState == CandidateReviewState.Pending))
+        foreach (var candidate in ContextImportCandidates.Where(x => x.IsSelected && x.Candidate.ReviewState == CandidateReviewState.Unapproved))
         {
             candidate.Replace(candidate.Candidate with { ReviewState = CandidateReviewState.Rejected });
         }
@@ -444,9 +423,9 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             ContextImportService contextImport = new(_dataStore, _contextExtractionProvider);
             foreach (var candidate in ContextImportCandidates.Where(x => x.Candidate.ReviewState == CandidateReviewState.Approved))
             {
-                // Candidates approved during review are handed to ApproveAsync reset to Pending.
+                // Candidates approved during review are handed to ApproveAsync reset to Unapproved.
                 // Approved in the review list only marks what to persist here.
-                await contextImport.ApproveAsync(candidate.Candidate with { ReviewState = CandidateReviewState.Pending }, completedDraft.Id);
+                await contextImport.ApproveAsync(candidate.Candidate with { ReviewState = CandidateReviewState.Unapproved }, completedDraft.Id);
             }
         }
 
@@ -508,7 +487,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         }
     }
 
-    private static (string Label, string Target) AnswerLengthDetails(string preference)
+    private static (string Description, string Target) AnswerLengthDetails(string preference)
     {
         return preference switch
         {
@@ -527,7 +506,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // Bumping the mode version makes any mode change still waiting on the gate return without
         // acting once shutdown starts.
         Interlocked.Increment(ref _modeRequestVersion);
-        await EndSessionCoreAsync("Application shutdown", updateStatus: true);
+        await EndSessionCoreAsync("Application shutdown", interrupted: true);
     }
 
     private async Task ApplySimulationModeSelectionAsync(string requestedMode, int requestVersion)
@@ -712,7 +691,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             // The timestamp is recorded before the write is queued, so the 750 ms window counts
             // from when the write was queued, not from when it finished.
             _historyLastWrite[question.Id] = snapshotAtUtc;
-            MeetingHistoryItem item = ToHistoryItem(sessionId, question, snapshotAtUtc);
+            MeetingHistoryItem item = ToHistoryItem(sessionId, question, snapshotAtUtc, interrupted: false);
             // Each write is chained after the previous one, so history upserts reach the store one
             // at a time in queue order. A later snapshot therefore cannot be overwritten by an
             // earlier one. A failed write is logged inside the continuation, so the chain keeps

@@ -1,15 +1,10 @@
-using System.ComponentModel;
 using MeetingQuestionAssistant.App.Services;
 using MeetingQuestionAssistant.Core.Abstractions;
 using MeetingQuestionAssistant.Core.Models;
 using MeetingQuestionAssistant.Core.Services;
-using MeetingQuestionAssistant.Infrastructure.Logging;
-using MeetingQuestionAssistant.Infrastructure.Storage;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Threading;
 using System.Linq;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
@@ -95,7 +90,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             // wipe.
             _deleteAllHistoryConfirmationVisible = false;
             IsHistoryDeleteConfirmationVisible = true;
-            HistoryStatus = $"Confirm deletion of {SelectedMeetingHistorySession.SessionTitle}.";
+            HistoryStatus = $"Confirm deletion of {SelectedMeetingHistorySession.DisplayTitle}.";
         }
         return Task.CompletedTask;
     }
@@ -161,10 +156,12 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     {
         void Apply()
         {
-            if (e.SourceKind == AudioSourceKind.LocalMicrophone)
-                OnboardingStatus = e.Message;
+            _audioRecoverySnapshots[e.Snapshot.SourceKind] = e.Snapshot;
+            ApplyRecoverySnapshot(e.Snapshot);
+            if (e.Snapshot.SourceKind == AudioSourceKind.LocalMicrophone)
+                OnboardingStatus = e.Snapshot.LastResult ?? string.Empty;
             else
-                AudioDeviceStatus = e.Message;
+                AudioDeviceStatus = e.Snapshot.LastResult ?? string.Empty;
         }
 
         // Events may arrive on audio or recognizer threads. Work that touches bound properties is

@@ -1,11 +1,7 @@
 using System.Collections.ObjectModel;
-using System.Windows.Threading;
 using MeetingQuestionAssistant.App.Services;
 using MeetingQuestionAssistant.Core.Abstractions;
 using MeetingQuestionAssistant.Core.Models;
-using MeetingQuestionAssistant.Infrastructure.Audio;
-using MeetingQuestionAssistant.Infrastructure.Database;
-using MeetingQuestionAssistant.Infrastructure.Providers;
 using Microsoft.Extensions.Logging;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
@@ -167,11 +163,11 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             statusText += $" | {snapshot.Metrics.LastError}";
         }
 
-        var diagnostics = snapshot.SourceKind == AudioSourceKind.SystemPlayback
+        var diagnostics = snapshot.SourceKind == AudioSourceKind.RemoteMeetingAudio
             ? FormatAudioDiagnostics(snapshot, MeetingAudioDevices)
             : FormatAudioDiagnostics(snapshot, MicrophoneDevices);
 
-        if (snapshot.SourceKind == AudioSourceKind.SystemPlayback)
+        if (snapshot.SourceKind == AudioSourceKind.RemoteMeetingAudio)
         {
             MeetingAudioCaptureStatus = statusText;
             MeetingAudioLevel = snapshot.Level.Percent;
@@ -188,20 +184,20 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     private void ApplyRecoverySnapshot(LiveAudioRecoverySnapshot snapshot)
     {
         // Every state other than Capturing counts as unavailable, including Reconnecting and
-        // WaitingForSelectedDevice.
+        // WaitingForSpecificDevice.
         var unavailable = snapshot.State != LiveAudioRecoveryState.Capturing;
         var status = snapshot.State switch
         {
             LiveAudioRecoveryState.Capturing => "Ready",
             LiveAudioRecoveryState.Reconnecting => "Reconnecting...",
-            LiveAudioRecoveryState.WaitingForSelectedDevice when snapshot.SourceKind == AudioSourceKind.SystemPlayback
+            LiveAudioRecoveryState.WaitingForSpecificDevice when snapshot.SourceKind == AudioSourceKind.RemoteMeetingAudio
                 => "Waiting for selected output device",
-            LiveAudioRecoveryState.WaitingForSelectedDevice => "Waiting for selected microphone",
-            _ when snapshot.SourceKind == AudioSourceKind.SystemPlayback => "Interviewer audio unavailable",
+            LiveAudioRecoveryState.WaitingForSpecificDevice => "Waiting for selected microphone",
+            _ when snapshot.SourceKind == AudioSourceKind.RemoteMeetingAudio => "Interviewer audio unavailable",
             _ => "Microphone context unavailable"
         };
 
-        if (snapshot.SourceKind == AudioSourceKind.SystemPlayback)
+        if (snapshot.SourceKind == AudioSourceKind.RemoteMeetingAudio)
         {
             RemoteStatus = $"Remote audio: {status}";
             if (unavailable)
@@ -217,7 +213,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
                 // Microphone trouble only takes over the main Status when meeting audio is not
                 // capturing. Remote audio drives question detection, so its healthy state keeps
                 // priority over microphone context problems.
-                var currentSnapshot = _audioRecoverySnapshots.GetValueOrDefault(AudioSourceKind.SystemPlayback);
+                var currentSnapshot = _audioRecoverySnapshots.GetValueOrDefault(AudioSourceKind.RemoteMeetingAudio);
                 if (currentSnapshot is null || currentSnapshot.State != LiveAudioRecoveryState.Capturing)
                 {
                     Status = status;
@@ -238,7 +234,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         }
 
         var diagnostics = FormatTranscriptionDiagnostics(snapshot);
-        if (snapshot.SourceKind == AudioSourceKind.SystemPlayback)
+        if (snapshot.SourceKind == AudioSourceKind.RemoteMeetingAudio)
         {
             MeetingTranscriptionStatus = statusText;
             MeetingTranscriptionDiagnostics = diagnostics;
@@ -398,9 +394,9 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     public async Task SavePreparedAnswerAsync()
     {
         var scope = SelectedPreparedScope == "All interviews"
-            ? PreparedAnswerScope.Global
-            : PreparedAnswerScope.Profile;
-        if (scope == PreparedAnswerScope.Profile && SelectedProfile is null)
+            ? PreparedAnswerScope.Reusable
+            : PreparedAnswerScope.InterviewProfile;
+        if (scope == PreparedAnswerScope.InterviewProfile && SelectedProfile is null)
         {
             PreparedStatus = "Select an interview profile before saving profile-scoped Prepared Q&A.";
             return;
@@ -414,13 +410,13 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             await _dataStore.UpsertPreparedAnswerAsync(new PreparedAnswerUpsert(
                 preservedId,
                 scope,
-                scope == PreparedAnswerScope.Global ? null : SelectedProfile!.Id,
+                scope == PreparedAnswerScope.Reusable ? null : SelectedProfile!.Id,
                 PreparedCanonicalQuestion,
                 PreparedExactAnswer,
                 PreparedCategory,
                 ParseTags(PreparedTags),
                 PreparedEnabled,
-                PreparedVariationsText.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)));
+                PreparedVariationsText.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)));
             await RefreshPreparedAnswersAsync();
             SelectedPreparedAnswer = PreparedAnswers.FirstOrDefault(x => x.Id == preservedId)
                                      ?? PreparedAnswers.FirstOrDefault(x => x.CanonicalQuestion == PreparedCanonicalQuestion);
@@ -472,7 +468,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
         lines.AddRange(result.Matches.Select(match =>
             $"{match.Score:F3} | {match.Entry.ScopeDisplayName}" +
-            (match.Entry.Scope == PersonalContextScope.Profile
+            (match.Entry.Scope == PersonalContextScope.InterviewProfile
                 ? $" [{match.Entry.MeetingProfileId}]"
                 : string.Empty) +
             $" | {match.Entry.Category} | {match.Entry.Title} | {match.Reason}"));
@@ -483,7 +479,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     private async Task ResetSimulationAndAudioAsync()
     {
         // The transcript turns are cleaned up before the meeting mode restarts from scratch.
-        await EndSessionCoreAsync("Simulation reset", cleanupTranscriptTurns: true);
+        await EndSessionCoreAsync("Simulation reset", interrupted: false);
         await StartMeetingModeAsync();
     }
 
@@ -497,16 +493,16 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // Order matters: capture for both sources must be running before transcription starts.
         // Recovery is started last, only after all four steps have succeeded. An exception partway
         // leaves earlier sources running for the caller to clean up.
-        await EnsureLiveCaptureAsync(AudioSourceKind.SystemPlayback, SelectedMeetingAudioDevice, cancellationToken);
-        await EnsureLiveCaptureAsync(AudioSourceKind.Microphone, SelectedMicrophoneDevice, cancellationToken);
+        await EnsureLiveCaptureAsync(AudioSourceKind.RemoteMeetingAudio, SelectedMeetingAudioDevice, cancellationToken);
+        await EnsureLiveCaptureAsync(AudioSourceKind.LocalMicrophone, SelectedMicrophoneDevice, cancellationToken);
 
-        await EnsureLiveTranscriptionAsync(AudioSourceKind.SystemPlayback, cancellationToken);
-        await EnsureLiveTranscriptionAsync(AudioSourceKind.Microphone, cancellationToken);
+        await EnsureLiveTranscriptionAsync(AudioSourceKind.RemoteMeetingAudio, cancellationToken);
+        await EnsureLiveTranscriptionAsync(AudioSourceKind.LocalMicrophone, cancellationToken);
         _liveAudioRecovery.Start(
             SelectedMeetingAudioDevice,
             SelectedMicrophoneDevice,
-            CreateSpeechOptions(AudioSourceKind.SystemPlayback),
-            CreateSpeechOptions(AudioSourceKind.Microphone),
+            CreateSpeechOptions(AudioSourceKind.RemoteMeetingAudio),
+            CreateSpeechOptions(AudioSourceKind.LocalMicrophone),
             cancellationToken);
         SpeechToTextStatus = "Live speech recognition is listening to Meeting Audio and Microphone.";
     }

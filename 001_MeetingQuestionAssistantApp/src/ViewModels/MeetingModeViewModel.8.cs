@@ -1,5 +1,3 @@
-using MeetingQuestionAssistant.App.Services;
-using MeetingQuestionAssistant.Core.Abstractions;
 using MeetingQuestionAssistant.Core.Models;
 using Microsoft.Extensions.Logging;
 
@@ -175,9 +173,9 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
     private static string DescribeSource(AudioSourceKind sourceKind)
     {
-        // Every kind other than MeetingAudio is labelled "Microphone", including any kind added
+        // Every kind other than RemoteMeetingAudio is labelled "Microphone", including any kind added
         // later.
-        if (sourceKind != AudioSourceKind.MeetingAudio)
+        if (sourceKind != AudioSourceKind.RemoteMeetingAudio)
         {
             return "Microphone";
         }

@@ -1,21 +1,8 @@
 using System;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using Microsoft.Extensions.Logging;
-using MeetingQuestionAssistant.Core.Abstractions;
-using MeetingQuestionAssistant.Core.ExternalActions;
 using MeetingQuestionAssistant.Core.Models;
-using MeetingQuestionAssistant.Core.Policy;
-using MeetingQuestionAssistant.Core.Repositories;
 using MeetingQuestionAssistant.Core.Services;
-using MeetingQuestionAssistant.Infrastructure.Configuration;
-using MeetingQuestionAssistant.Infrastructure.Windows;
-using MeetingQuestionAssistant.App.Services;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
 

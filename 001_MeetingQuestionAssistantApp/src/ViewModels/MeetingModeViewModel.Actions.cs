@@ -1,13 +1,8 @@
-using System.IO;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
 using MeetingQuestionAssistant.App.Services;
 using MeetingQuestionAssistant.Core.Models;
 using MeetingQuestionAssistant.Core.Services;
-using MeetingQuestionAssistant.Infrastructure.Windows;
 using Microsoft.Win32;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
@@ -109,7 +104,7 @@ public sealed partial class MeetingModeViewModel
                 ConfigureDynamicSession(SelectedLiveSessionType);
                 await _dataStore.CreateMeetingHistoryRecordAsync(new MeetingHistoryStartRequest(
                     _sessionId, SelectedProfile?.Id, SelectedLiveSessionType, _sessionView.Model.StartedUtc, _sessionWindowConfig.Metadata["mode"], _sessionWindowConfig.Metadata["answer_depth"], _sessionWindowConfig.Metadata["persistence"], LiveSessionPrivacyEnabled, _sessionWindowConfig.Metadata["meeting_intelligence"], _sessionWindowConfig.Metadata["intent_evidence"], _sessionWindowConfig.Metadata["format_decisions"], _sessionWindowConfig.Metadata["speed_mode"], LiveAudioLoopbackEnabled, LiveAudioEchoWindowSeconds, _sessionWindowConfig.Metadata["semantic_suppression"], Environment.ProcessorCount, Environment.ProcessorCount));
-                TranscriptSessionRecord transcriptSession = new(_sessionId, SelectedProfile?.Id, SelectedLiveSessionType, _sessionView.Model.StartedUtc, $"{SelectedSimulationMode}:{SelectedTranscriptionBackend}", _activeAudioSource is AudioSourceKind.Microphone ? "microphone" : "system_loopback", _selectedAudioFormat.Validation.UsesContinuousVoiceActivityDetection);
+                TranscriptSessionRecord transcriptSession = new(_sessionId, SelectedProfile?.Id, SelectedLiveSessionType, _sessionView.Model.StartedUtc, $"{SelectedSimulationMode}:{SelectedTranscriptionBackend}", _activeAudioSource is AudioSourceKind.LocalMicrophone ? "microphone" : "system_loopback", _selectedAudioFormat.Validation.UsesContinuousVoiceActivityDetection);
                 await _dataStore.StartTranscriptSessionAsync(transcriptSession, _cancellation.Token);
                 _ = _transcriptArchiveProjection.ProjectAvailableAsync(default);
             }
@@ -148,7 +143,8 @@ public sealed partial class MeetingModeViewModel
             if (!healthSnapshot.IsStarted || healthSnapshot.HasCriticalFailure)
             {
                 _logger.LogError("Startup aborted immediately after initial health snapshot indicates critical failure.");
-                await EndSessionAsync();
+                // Not awaited: the end waits for the lifecycle gate, which this start holds until it returns.
+                _ = EndSessionAsync();
                 return;
             }
 
@@ -338,10 +334,10 @@ public sealed partial class MeetingModeViewModel
             $"Cleanup result: {result.Outcome}; timestamp UTC: {result.Timestamp:O}; Win32 error: {result.Win32ErrorCode?.ToString() ?? "none"}";
     }
 
-    public void RecordLiveWindowDiagnostics(bool live, bool sessionShowInTaskbar, Visibility mainVisibility, bool mainShowInTaskbar)
+    public void RecordLiveWindowDiagnostics(bool hostIsLive, bool childIsLive, Visibility workspaceVisibility, bool workspaceShowInTaskbar)
     {
         PrivacyDiagnostics += Environment.NewLine +
-            $"Live session: {live}; SessionWindow ShowInTaskbar: {sessionShowInTaskbar}; MainWindow visibility: {mainVisibility}; MainWindow ShowInTaskbar: {mainShowInTaskbar}";
+            $"Live session: {hostIsLive}; SessionWindow ShowInTaskbar: {childIsLive}; MainWindow visibility: {workspaceVisibility}; MainWindow ShowInTaskbar: {workspaceShowInTaskbar}";
     }
 
     /// <summary>
@@ -434,8 +430,8 @@ public sealed partial class MeetingModeViewModel
     public async Task SavePersonalContextAsync()
     {
         // Any scope value other than "Reusable" is treated as profile scope.
-        var scope = SelectedPersonalContextScope == "Reusable" ? PersonalContextScope.Reusable : PersonalContextScope.Profile;
-        if (scope == PersonalContextScope.Profile && SelectedProfile is null)
+        var scope = SelectedPersonalContextScope == "Reusable" ? PersonalContextScope.Reusable : PersonalContextScope.InterviewProfile;
+        if (scope == PersonalContextScope.InterviewProfile && SelectedProfile is null)
         {
             PersonalContextStatus = "Select a profile before saving personal context.";
             return;
@@ -500,10 +496,10 @@ public sealed partial class MeetingModeViewModel
 
     public async Task ExtractContextCandidatesAsync()
     {
-        var importScope = SelectedContextImportScope == "Reusable" ? PersonalContextScope.Reusable : PersonalContextScope.Profile;
+        var importScope = SelectedContextImportScope == "Reusable" ? PersonalContextScope.Reusable : PersonalContextScope.InterviewProfile;
         // A job description always belongs to a profile, so it needs a selected profile whatever
         // scope is chosen.
-        if ((importScope == PersonalContextScope.Profile || SelectedContextImportSource == "Job Description Text") && SelectedProfile is null)
+        if ((importScope == PersonalContextScope.InterviewProfile || SelectedContextImportSource == "Job Description Text") && SelectedProfile is null)
         {
             ContextImportStatus = "Select an active meeting profile before importing context.";
             return;
@@ -531,7 +527,7 @@ public sealed partial class MeetingModeViewModel
             ContextImportText,
             sourceDescription,
             SelectedProfile?.Id,
-            sourceKind == ContextImportSourceKind.JobDescriptionText ? PersonalContextScope.Profile : importScope));
+            sourceKind == ContextImportSourceKind.JobDescriptionText ? PersonalContextScope.InterviewProfile : importScope));
         if (!result.IsSuccess)
         {
             ContextImportStatus = result.ErrorMessage;
@@ -573,8 +569,8 @@ public sealed partial class MeetingModeViewModel
 
     public async Task ImportResumeFileAsync()
     {
-        var importScope = SelectedContextImportScope == "Reusable" ? PersonalContextScope.Reusable : PersonalContextScope.Profile;
-        if (importScope == PersonalContextScope.Profile && SelectedProfile is null)
+        var importScope = SelectedContextImportScope == "Reusable" ? PersonalContextScope.Reusable : PersonalContextScope.InterviewProfile;
+        if (importScope == PersonalContextScope.InterviewProfile && SelectedProfile is null)
         {
             ContextImportStatus = "Select an active meeting profile before importing a resume file.";
             return;
@@ -634,8 +630,8 @@ public sealed partial class MeetingModeViewModel
             // Any running session and system-loopback capture are stopped first. Onboarding then
             // listens only to the microphone.
             await StopCurrentSessionNoLockAsync();
-            await _audioTranscriptionService.StopAsync(AudioSourceKind.SystemLoopback);
-            await _audioCaptureService.StopAsync(AudioSourceKind.SystemLoopback);
+            await _audioTranscriptionService.StopAsync(AudioSourceKind.RemoteMeetingAudio);
+            await _audioCaptureService.StopAsync(AudioSourceKind.RemoteMeetingAudio);
             ConfigureOpenAiProviders();
             ContextImportCandidates.Clear();
             _guidedOnboarding.Start();
@@ -645,8 +641,8 @@ public sealed partial class MeetingModeViewModel
             var messages = new List<string>();
             if (SelectedMicrophoneDevice is not null)
             {
-                messages.Add(await StartSelectedAudioAsync(AudioSourceKind.Microphone, SelectedMicrophoneDevice));
-                messages.Add(await StartSelectedTranscriptionAsync(AudioSourceKind.Microphone, CreateSpeechOptions(AudioSourceKind.Microphone)));
+                messages.Add(await StartSelectedAudioAsync(AudioSourceKind.LocalMicrophone, SelectedMicrophoneDevice));
+                messages.Add(await StartSelectedTranscriptionAsync(AudioSourceKind.LocalMicrophone, CreateSpeechOptions(AudioSourceKind.LocalMicrophone)));
             }
             else
             {
@@ -694,8 +690,8 @@ public sealed partial class MeetingModeViewModel
         IsGuidedOnboardingActive = false;
         OnboardingLivePartial = string.Empty;
         OnboardingStatus = "Guided onboarding cancelled. No candidates or personal context were created.";
-        await _audioTranscriptionService.StopAsync(AudioSourceKind.Microphone);
-        await _audioCaptureService.StopAsync(AudioSourceKind.Microphone);
+        await _audioTranscriptionService.StopAsync(AudioSourceKind.LocalMicrophone);
+        await _audioCaptureService.StopAsync(AudioSourceKind.LocalMicrophone);
     }
 
     public async Task ApproveSelectedContextCandidatesAsync()

@@ -1,14 +1,10 @@
 using System.Windows.Threading;
-using MeetingQuestionAssistant.App.Commands;
 using MeetingQuestionAssistant.App.Services;
 using MeetingQuestionAssistant.Core.Abstractions;
 using MeetingQuestionAssistant.Core.Audio;
 using MeetingQuestionAssistant.Core.Engine;
 using MeetingQuestionAssistant.Core.Models;
-using MeetingQuestionAssistant.Core.Profiles;
-using MeetingQuestionAssistant.Core.Services;
 using MeetingQuestionAssistant.Core.Simulation;
-using MeetingQuestionAssistant.Infrastructure.OpenAI;
 using Microsoft.Extensions.Logging;
 
 namespace MeetingQuestionAssistant.App.ViewModels;
