@@ -35,13 +35,14 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        // One folder for every local file: settings, credentials, the stand-ins' files and the database.
+        // The settings and auth stores keep their own default folder; the database sits beside the
+        // stand-ins' files in a folder named after the solution.
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MeetingQuestionAssistant");
-        var configuration = new WindowsRuntimeConfigurationStore(root);
+        var configuration = new WindowsRuntimeConfigurationStore();
         var services = new ServiceCollection()
-            .AddLogging()
+            .AddLogging(logging => logging.AddDebug())
             .AddSingleton<IRuntimeConfigurationStore>(configuration)
-            .AddSingleton<IAuthSessionStore>(new WindowsAuthSessionStore(configuration, root))
+            .AddSingleton<IAuthSessionStore>(new WindowsAuthSessionStore(configuration))
             .AddSingleton<ISavedLoginCredentialStore>(new WindowsSavedLoginCredentialStore(configuration))
             .AddSingleton<IMeetingDataStore>(new WinSqliteMeetingDataStore(Path.Combine(root, "meetings.db")))
             .AddSingleton<IAnswerGenerationProvider, OpenAiResponsesAnswerProvider>()
