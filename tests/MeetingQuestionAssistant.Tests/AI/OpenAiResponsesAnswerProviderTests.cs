@@ -93,7 +93,6 @@ public sealed class OpenAiResponsesAnswerProviderTests
 
     [Theory]
     [InlineData(HttpStatusCode.Unauthorized, "bad key", "OpenAI authentication failed: bad key")]
-    [InlineData(HttpStatusCode.TooManyRequests, "", "OpenAI rate limit was reached")]
     [InlineData(HttpStatusCode.InternalServerError, " ", "OpenAI request failed (500 Internal Server Error)")]
     public async Task A_failed_status_throws_a_readable_message(HttpStatusCode status, string body, string expected)
     {

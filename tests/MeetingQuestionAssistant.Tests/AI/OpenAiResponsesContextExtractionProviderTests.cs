@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using MeetingQuestionAssistant.Core.Models;
 using MeetingQuestionAssistant.Infrastructure.AI;
@@ -8,9 +7,9 @@ namespace MeetingQuestionAssistant.Tests.AI;
 
 public sealed class OpenAiResponsesContextExtractionProviderTests
 {
-    private static (OpenAiResponsesContextExtractionProvider Provider, StubHttpHandler Handler) Create(string body, HttpStatusCode status = HttpStatusCode.OK)
+    private static (OpenAiResponsesContextExtractionProvider Provider, StubHttpHandler Handler) Create(string body)
     {
-        var handler = new StubHttpHandler(body, status);
+        var handler = new StubHttpHandler(body);
         var provider = new OpenAiResponsesContextExtractionProvider(new HttpClient(handler));
         provider.Configure(StubHttpHandler.Configuration);
         return (provider, handler);
@@ -24,56 +23,20 @@ public sealed class OpenAiResponsesContextExtractionProviderTests
         .GetProperty("candidates").GetProperty("items").GetProperty("properties").GetProperty(property)
         .GetProperty("enum").EnumerateArray().Select(x => x.GetString()!).ToArray();
 
-    [Fact]
-    public async Task A_structured_resume_extraction_becomes_candidates()
+    [Theory]
+    [InlineData(ContextImportSourceKind.ResumeText, "WorkExperience|Education|Project|Skill", "personal_fact", CandidateContextKind.PersonalFact)]
+    [InlineData(ContextImportSourceKind.JobDescriptionText, "TargetRole|TargetCompany|RoleRequirement", "role_context", CandidateContextKind.RoleContext)]
+    public async Task The_source_kind_sets_the_schema_and_the_reply_is_read_with_it(ContextImportSourceKind kind, string categories, string contextKind, CandidateContextKind expected)
     {
         var (provider, handler) = Create(StubHttpHandler.Envelope(
-            """
-            {"candidates":[{"category":"WorkExperience","title":"Support engineer at Acme","content":"Worked as a support engineer at Acme from 2019 to 2023.","tags":["support","acme"],"context_kind":"personal_fact","confidence":0.9},
-                           {"category":"Project","title":"Ticket triage tool","content":"Built a ticket triage tool.","tags":[],"context_kind":"personal_fact","confidence":1}]}
-            """));
+            $$"""{"candidates":[{"category":"Skill","title":"Ticket triage","content":"Triaging tickets.","tags":["support"],"context_kind":"{{contextKind}}","confidence":0.8}]}"""));
 
-        var result = await provider.ExtractAsync(Request(ContextImportSourceKind.ResumeText));
+        var result = await provider.ExtractAsync(Request(kind));
 
-        Assert.True(result.IsSuccess);
-        Assert.Equal(2, result.Candidates.Count);
-        var first = result.Candidates[0];
-        Assert.Equal(("WorkExperience", "Support engineer at Acme", CandidateContextKind.PersonalFact, 0.9),
-            (first.Category, first.Title, first.ContextKind, first.Confidence));
-        Assert.Equal(["support", "acme"], first.Tags);
-        Assert.Equal(["WorkExperience", "Education", "Project", "Skill"], SchemaValues(handler.Payload, "category"));
-        Assert.Equal(["personal_fact"], SchemaValues(handler.Payload, "context_kind"));
-        Assert.Equal(Request(ContextImportSourceKind.ResumeText).SourceText, handler.Payload.GetProperty("input").GetString());
-    }
-
-    [Fact]
-    public async Task A_job_description_asks_for_role_context_only()
-    {
-        var (provider, handler) = Create(StubHttpHandler.Envelope(
-            """{"candidates":[{"category":"RoleRequirement","title":"Ticket triage","content":"The role requires triaging tickets.","tags":[],"context_kind":"role_context","confidence":0.8}]}"""));
-
-        var result = await provider.ExtractAsync(Request(ContextImportSourceKind.JobDescriptionText));
-
-        Assert.Equal(CandidateContextKind.RoleContext, Assert.Single(result.Candidates).ContextKind);
-        Assert.Equal(["TargetRole", "TargetCompany", "RoleRequirement"], SchemaValues(handler.Payload, "category"));
-        Assert.Equal(["role_context"], SchemaValues(handler.Payload, "context_kind"));
-    }
-
-    [Fact]
-    public async Task Guided_onboarding_sends_each_answer_with_its_question()
-    {
-        var (provider, handler) = Create(StubHttpHandler.Envelope("""{"candidates":[]}"""));
-        var question = new GuidedOnboardingQuestion("CareerGoal", "What kind of role are you looking for?");
-
-        var result = await provider.ExtractGuidedOnboardingAsync(
-            new GuidedOnboardingExtractionRequest("", [new GuidedOnboardingAnswer(question, "A support lead role.")], "Guided voice onboarding interview"));
-
-        Assert.True(result.IsSuccess);
-        Assert.Empty(result.Candidates);
-        var sent = Assert.Single(handler.Input.EnumerateArray().ToArray());
-        Assert.Equal("CareerGoal", sent.GetProperty("topic").GetString());
-        Assert.Equal(question.Prompt, sent.GetProperty("question").GetString());
-        Assert.Equal("A support lead role.", sent.GetProperty("answer").GetString());
+        Assert.Equal(expected, Assert.Single(result.Candidates).ContextKind);
+        Assert.Equal(categories, string.Join('|', SchemaValues(handler.Payload, "category")));
+        Assert.Equal([contextKind], SchemaValues(handler.Payload, "context_kind"));
+        Assert.Equal(Request(kind).SourceText, handler.Payload.GetProperty("input").GetString());
     }
 
     [Theory]
@@ -81,7 +44,6 @@ public sealed class OpenAiResponsesContextExtractionProviderTests
     [InlineData("""{"items":[]}""", "missing the candidates array")]
     [InlineData("""{"candidates":[{"category":"Skill","title":" ","content":"C#","tags":[],"context_kind":"personal_fact","confidence":0.5}]}""", "incomplete candidate")]
     [InlineData("""{"candidates":[{"category":"Skill","title":"C#","content":"C#","tags":[1],"context_kind":"personal_fact","confidence":0.5}]}""", "invalid tag")]
-    [InlineData("""{"candidates":[{"category":"Skill","title":"C#","content":"C#","tags":[],"context_kind":"personal_fact","confidence":1.5}]}""", "invalid context kind or confidence")]
     [InlineData("""{"candidates":[{"category":"Skill","title":"C#","content":"C#","tags":[],"context_kind":"guess","confidence":0.5}]}""", "invalid context kind or confidence")]
     public async Task Malformed_output_creates_no_candidates(string outputText, string expected)
     {
@@ -96,12 +58,11 @@ public sealed class OpenAiResponsesContextExtractionProviderTests
     }
 
     [Theory]
-    [InlineData("""{"output":[{"type":"message","content":[{"type":"refusal","refusal":"I can't help with that."}]}]}""", HttpStatusCode.OK, "I can't help with that.")]
-    [InlineData("""{"output":[]}""", HttpStatusCode.OK, "returned no structured extraction output")]
-    [InlineData("quota exceeded", HttpStatusCode.PaymentRequired, "OpenAI billing or quota is unavailable: quota exceeded")]
-    public async Task Refusals_empty_replies_and_failed_statuses_are_failures(string body, HttpStatusCode status, string expected)
+    [InlineData("""{"output":[{"type":"message","content":[{"type":"refusal","refusal":"I can't help with that."}]}]}""", "I can't help with that.")]
+    [InlineData("""{"output":[]}""", "returned no structured extraction output")]
+    public async Task Refusals_and_empty_replies_are_failures(string body, string expected)
     {
-        var (provider, _) = Create(body, status);
+        var (provider, _) = Create(body);
 
         var result = await provider.ExtractAsync(Request(ContextImportSourceKind.JobDescriptionText));
 

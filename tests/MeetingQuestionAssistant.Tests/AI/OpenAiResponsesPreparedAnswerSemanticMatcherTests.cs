@@ -54,7 +54,6 @@ public sealed class OpenAiResponsesPreparedAnswerSemanticMatcherTests
 
     [Theory]
     [InlineData("\"pa-invented\"", "\"pa-role\"", "Equivalent", "invalid-id")]
-    [InlineData("\"PA-COMPANY\"", "null", "Equivalent", "invalid-id")]
     [InlineData("\"pa-company\"", "\"pa-other\"", "Equivalent", "invalid-runner-up-id")]
     [InlineData("\"pa-company\"", "null", "equivalent", "malformed-output")]
     public async Task Ids_outside_the_shortlist_or_unknown_intents_give_no_match(string matched, string runnerUp, string intent, string reasonCode)

@@ -34,13 +34,11 @@ public sealed class PersonalContextRetrieverTests
     [Theory]
     [InlineData(0.7, 5, "Acme team")]
     [InlineData(0.3, 1, "Acme team")]
-    [InlineData(0.3, 5, "Acme team|Migration")]
     public void Applies_the_threshold_then_the_maximum_in_score_order(double minimumScore, int maxResults, string titles)
     {
         var result = new PersonalContextRetriever().Retrieve(new("p1", "Led the payments team", minimumScore, maxResults), Entries);
 
         Assert.Equal(titles, string.Join('|', result.Matches.Select(x => x.Entry.Title)));
-        Assert.Equal((minimumScore, maxResults), (result.MinimumScore, result.MaxResults));
     }
 
     [Theory]

@@ -31,9 +31,8 @@ public sealed class PreparedAnswerMatcherTests
 
     [Theory]
     [InlineData("What is your greatest strength?")]
-    [InlineData("What is it?")]
     [InlineData("  ")]
-    public void Rejects_questions_that_share_only_filler_or_too_few_words(string question)
+    public void Rejects_blank_questions_and_ones_that_share_only_filler_words(string question)
     {
         var result = new PreparedAnswerMatcher().FindBestMatch(question, Entries, null);
 

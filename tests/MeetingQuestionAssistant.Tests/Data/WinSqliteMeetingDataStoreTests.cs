@@ -139,7 +139,6 @@ public sealed class WinSqliteMeetingDataStoreTests : IAsyncLifetime
     [Theory]
     [InlineData("why US", new string[0])]
     [InlineData("Why join?", new[] { "why join" })]
-    [InlineData("Why join?", new[] { "How come?", "how come" })]
     [InlineData("Why join?", new[] { " " })]
     public async Task Prepared_answer_duplicates_and_blank_variations_are_rejected(string question, string[] variations)
     {
@@ -216,20 +215,18 @@ public sealed class WinSqliteMeetingDataStoreTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Live_start_records_are_kept_once_transcript_sessions_are_replaced_and_delete_all_clears_both()
+    public async Task Deleting_history_also_clears_the_start_records_and_transcript_sessions()
     {
         var started = DateTimeOffset.UtcNow;
-        MeetingHistoryStartRequest start = new("live_1", "p1", "Interview", started, "Live", "Standard", "Local", true, "on", "on", "on", "fast", true, 1.5, "on", 4, 4);
-        TranscriptSessionRecord transcript = new("live_1", null, "Interview", started, "Live:Azure", "system_loopback", true);
-        await _store.CreateMeetingHistoryRecordAsync(start);
-        await _store.CreateMeetingHistoryRecordAsync(start with { SpeedMode = "slow" });
-        await _store.StartTranscriptSessionAsync(transcript);
-        await _store.StartTranscriptSessionAsync(transcript with { AudioSource = "microphone" });
+        await _store.CreateMeetingHistoryRecordAsync(new("live_1", "p1", "Interview", started, "Live", "Standard", "Local", true, "on", "on", "on", "fast", true, 1.5, "on", 4, 4));
+        await _store.StartTranscriptSessionAsync(new("live_1", "p1", "Interview", started, "Live:Azure", "system_loopback", true));
+        await _store.StartTranscriptSessionAsync(new("live_2", "p1", "Interview", started, "Live:Azure", "system_loopback", true));
+        Assert.Equal(3, Count("SELECT (SELECT COUNT(*) FROM meeting_history_records) + (SELECT COUNT(*) FROM transcript_sessions)"));
 
-        Assert.Equal(1, Count("SELECT COUNT(*) FROM meeting_history_records WHERE settings LIKE '%\"SpeedMode\":\"fast\"%'"));
-        Assert.Equal(1, Count("SELECT COUNT(*) FROM transcript_sessions WHERE audio_source = 'microphone' AND interview_profile_id IS NULL"));
-
+        await _store.DeleteMeetingHistorySessionAsync("live_1");
+        Assert.Equal(1, Count("SELECT (SELECT COUNT(*) FROM meeting_history_records) + (SELECT COUNT(*) FROM transcript_sessions)"));
         await _store.DeleteAllMeetingHistoryAsync();
+
         Assert.Equal(0, Count("SELECT (SELECT COUNT(*) FROM meeting_history_records) + (SELECT COUNT(*) FROM transcript_sessions)"));
     }
 

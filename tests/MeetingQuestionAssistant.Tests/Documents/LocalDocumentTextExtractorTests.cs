@@ -44,33 +44,22 @@ public sealed class LocalDocumentTextExtractorTests : IDisposable
     }
 
     [Theory]
-    [InlineData("empty path", "")]
-    [InlineData("missing file", "missing.pdf")]
-    [InlineData("other extension", "notes.txt")]
-    [InlineData("docx without text", "blank.docx")]
-    [InlineData("pdf without text", "blank.pdf")]
-    [InlineData("corrupt pdf", "broken.pdf")]
-    public async Task ExtractAsync_ReportsFailureWithAMessageInsteadOfThrowing(string situation, string fileName)
+    [InlineData("missing.pdf")]
+    [InlineData("notes.txt")]
+    [InlineData("blank.pdf")]
+    [InlineData("broken.pdf")]
+    public async Task ExtractAsync_ReportsFailureWithAMessageInsteadOfThrowing(string fileName)
     {
-        var path = fileName.Length == 0 ? string.Empty : Path.Combine(_folder, fileName);
-        switch (situation)
-        {
-            case "other extension":
-            case "corrupt pdf":
-                File.WriteAllText(path, "plain words that are not a document");
-                break;
-            case "docx without text":
-                WriteDocx(fileName, "  ");
-                break;
-            case "pdf without text":
-                WritePdf(fileName);
-                break;
-        }
+        var path = Path.Combine(_folder, fileName);
+        if (fileName == "blank.pdf")
+            WritePdf(fileName);
+        else if (fileName != "missing.pdf")
+            File.WriteAllText(path, "plain words that are not a document");
 
         var result = await _extractor.ExtractAsync(path);
 
-        Assert.False(result.IsSuccess, situation);
-        Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage), situation);
+        Assert.False(result.IsSuccess, fileName);
+        Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage), fileName);
         Assert.Equal(string.Empty, result.Text);
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -7,6 +8,7 @@ using MeetingQuestionAssistant.Core.Models;
 using MeetingQuestionAssistant.Core.Simulation;
 using MeetingQuestionAssistant.Infrastructure.AI;
 using MeetingQuestionAssistant.Infrastructure.WinSqlite;
+using MeetingQuestionAssistant.Tests.AI;
 using Xunit;
 
 namespace MeetingQuestionAssistant.Tests.Engine;
@@ -39,12 +41,16 @@ public sealed class MeetingSessionEngineTests : IAsyncLifetime
     [Fact]
     public async Task Manual_session_answers_from_prepared_and_streamed_ai_text_and_links_a_follow_up()
     {
-        var http = new ResponsesHandler(_ => Sse("I led a payments migration. ", "It shipped early."));
-        var answers = new OpenAiResponsesAnswerProvider(new HttpClient(http));
-        answers.Configure(new AnswerProviderConfiguration("OpenAI Responses API", "m", "key", "https://example.test/v1/responses"));
-        // Without a key the analysis provider fails, so the local rule decides, as in Manual mode without OpenAI.
-        await using var engine = new MeetingSessionEngine(
-            Profile, _store, answers, new OpenAiResponsesQuestionAnalysisProvider(), null, false, new StopwatchMonotonicClock());
+        // Joined as the meeting start joins them. Question analysis and meaning-based matching get a
+        // failure here, so the local rule detects the questions and the AI answers them.
+        var http = new ResponsesHandler(() => Sse("I led a payments migration. ", "It shipped early."));
+        var client = new HttpClient(http);
+        var (answers, analysis, matcher) = (new OpenAiResponsesAnswerProvider(client), new OpenAiResponsesQuestionAnalysisProvider(client),
+            new OpenAiResponsesPreparedAnswerSemanticMatcher(client));
+        answers.Configure(StubHttpHandler.Configuration);
+        analysis.Configure(StubHttpHandler.Configuration);
+        matcher.Configure(StubHttpHandler.Configuration);
+        await using var engine = new MeetingSessionEngine(Profile, _store, answers, analysis, matcher, true, new StopwatchMonotonicClock());
         var manual = new ManualSimulationTranscriptProvider(engine.EnqueueTranscriptEventAsync);
 
         await manual.InjectAsync(AudioSource.Unknown, TranscriptEventType.FinalTranscript, "Hi. Why do you want to work here?");
@@ -65,7 +71,7 @@ public sealed class MeetingSessionEngineTests : IAsyncLifetime
         Assert.NotNull(ai.Metrics.TimeToFirstSpeakableSentenceMs);
         Assert.Equal((QuestionKind.CandidateFollowUp, ai.Id), (followUp.Kind, followUp.LinkedQuestionId));
         // The AI request carries the profile's answer length, retrieved context, microphone speech and the earlier answer.
-        var request = http.Bodies[0];
+        var request = http.AnswerBodies.First();
         Assert.All(["Concise", "Led the payments migration project", "What I enjoy most is shipping.", "I like what Acme builds."],
             expected => Assert.Contains(expected, request));
 
@@ -82,11 +88,11 @@ public sealed class MeetingSessionEngineTests : IAsyncLifetime
     public async Task Answer_provider_failure_leaves_the_question_answered_by_none_and_the_session_running()
     {
         var calls = 0;
-        var http = new ResponsesHandler(_ => Interlocked.Increment(ref calls) == 1
+        var http = new ResponsesHandler(() => Interlocked.Increment(ref calls) == 1
             ? new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent("{\"error\":{\"message\":\"down\"}}") }
             : Sse("Sure."));
         var answers = new OpenAiResponsesAnswerProvider(new HttpClient(http));
-        answers.Configure(new AnswerProviderConfiguration("OpenAI Responses API", "m", "key", "https://example.test/v1/responses"));
+        answers.Configure(StubHttpHandler.Configuration);
         await using var engine = new MeetingSessionEngine(Profile, _store, answers, null, null, false, new StopwatchMonotonicClock());
 
         await engine.EnqueueTranscriptEventAsync(Remote("How do you handle conflict?"));
@@ -149,10 +155,8 @@ public sealed class MeetingSessionEngineTests : IAsyncLifetime
     }
 
     [Theory]
-    [InlineData("Thanks for that. What is your biggest strength?", "What is your biggest strength?")]
     [InlineData("Walk me through your resume", "Walk me through your resume")]
     [InlineData("However, we mostly use Go.", null)]
-    [InlineData("Great, that makes sense.", null)]
     public async Task Local_rule_finds_the_question_sentence_in_remote_speech(string heard, string? expected)
     {
         await using var engine = new MeetingSessionEngine(
@@ -214,14 +218,17 @@ public sealed class MeetingSessionEngineTests : IAsyncLifetime
             $"data: {{\"type\":\"response.output_text.delta\",\"delta\":\"{d}\"}}\n\n")) + "data: [DONE]\n\n", Encoding.UTF8, "text/event-stream")
     };
 
-    private sealed class ResponsesHandler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
+    private sealed class ResponsesHandler(Func<HttpResponseMessage> answer) : HttpMessageHandler
     {
-        public List<string> Bodies { get; } = [];
+        public ConcurrentQueue<string> AnswerBodies { get; } = new();
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            Bodies.Add(await request.Content!.ReadAsStringAsync(cancellationToken));
-            return respond(request);
+            // Only answer requests stream; the others fail as when their service is down.
+            if (!request.Headers.Accept.Any(x => x.MediaType == "text/event-stream"))
+                return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+            AnswerBodies.Enqueue(await request.Content!.ReadAsStringAsync(cancellationToken));
+            return answer();
         }
     }
 

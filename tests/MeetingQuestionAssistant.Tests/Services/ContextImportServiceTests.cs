@@ -1,7 +1,9 @@
-using MeetingQuestionAssistant.Core.Abstractions;
+using System.Net;
 using MeetingQuestionAssistant.Core.Models;
 using MeetingQuestionAssistant.Core.Services;
+using MeetingQuestionAssistant.Infrastructure.AI;
 using MeetingQuestionAssistant.Infrastructure.WinSqlite;
+using MeetingQuestionAssistant.Tests.AI;
 using Xunit;
 
 namespace MeetingQuestionAssistant.Tests.Services;
@@ -10,14 +12,8 @@ public sealed class ContextImportServiceTests : IAsyncLifetime
 {
     private readonly string _path = Path.Combine(Path.GetTempPath(), $"mqa_{Guid.NewGuid():N}", "store.db");
     private readonly WinSqliteMeetingDataStore _store;
-    private readonly FakeProvider _provider = new();
-    private readonly ContextImportService _service;
 
-    public ContextImportServiceTests()
-    {
-        _store = new(_path);
-        _service = new(_store, _provider);
-    }
+    public ContextImportServiceTests() => _store = new(_path);
 
     public async Task InitializeAsync()
     {
@@ -31,119 +27,80 @@ public sealed class ContextImportServiceTests : IAsyncLifetime
         return Task.CompletedTask;
     }
 
-    private static CandidatePersonalContextEntry Candidate(PersonalContextScope scope, string? profileId, string content = "Led a team of five.")
-        => new("WorkExperience", "Team lead", content, ["lead"], "ResumeText", "Pasted resume text", scope, profileId, 0.8, CandidateReviewState.Unapproved);
-
-    [Theory]
-    [InlineData(PersonalContextScope.InterviewProfile, "p1")]
-    [InlineData(PersonalContextScope.Reusable, null)]
-    public async Task Extracted_candidates_await_review_in_the_requested_scope(PersonalContextScope scope, string? expectedProfileId)
+    // As the page joins them: the service over the store and the OpenAI extraction provider.
+    private ContextImportService Service(StubHttpHandler handler)
     {
-        var result = await _service.ExtractCandidatesAsync(new(ContextImportSourceKind.ResumeText, "Resume text", "Pasted resume text", "p1", scope));
-
-        var expected = Candidate(scope, expectedProfileId);
-        var candidate = Assert.Single(result.Candidates);
-        Assert.True(result.IsSuccess);
-        Assert.Equal(expected, candidate with { Tags = expected.Tags });
-        Assert.Equal(expected.Tags, candidate.Tags);
-        Assert.Empty(await _store.ListPersonalContextEntriesAsync("p1"));
-    }
-
-    [Fact]
-    public async Task Blank_text_fails_without_calling_the_provider_and_a_provider_failure_is_passed_on()
-    {
-        var blank = await _service.ExtractCandidatesAsync(new(ContextImportSourceKind.JobDescriptionText, "  ", "", "p1", PersonalContextScope.InterviewProfile));
-        _provider.Failure = "Extraction is not configured.";
-        var failed = await _service.ExtractCandidatesAsync(new(ContextImportSourceKind.JobDescriptionText, "Job", "", "p1", PersonalContextScope.InterviewProfile));
-
-        Assert.False(blank.IsSuccess);
-        Assert.NotEmpty(blank.ErrorMessage);
-        Assert.Equal(1, _provider.Calls);
-        Assert.Equal((false, "Extraction is not configured.", 0), (failed.IsSuccess, failed.ErrorMessage, failed.Candidates.Count));
+        var provider = new OpenAiResponsesContextExtractionProvider(new HttpClient(handler));
+        provider.Configure(StubHttpHandler.Configuration);
+        return new(_store, provider);
     }
 
     [Theory]
     [InlineData(PersonalContextScope.InterviewProfile, "p1")]
     // A reusable note is stored without the profile the page passes along.
     [InlineData(PersonalContextScope.Reusable, null)]
-    public async Task Approval_writes_the_note_in_its_scope(PersonalContextScope scope, string? storedProfileId)
+    public async Task Pasted_resume_text_becomes_review_candidates_and_only_approved_ones_are_written_in_their_scope(PersonalContextScope scope, string? profileId)
     {
-        var approval = await _service.ApproveAsync(Candidate(scope, null), "p1");
+        var service = Service(new StubHttpHandler(StubHttpHandler.Envelope(
+            """
+            {"candidates":[{"category":"WorkExperience","title":"Team lead","content":"Led a team of five.","tags":["lead"],"context_kind":"personal_fact","confidence":0.8},
+                           {"category":"Skill","title":"SQL","content":"Writes SQL.","tags":[],"context_kind":"personal_fact","confidence":0.6}]}
+            """)));
+
+        var result = await service.ExtractCandidatesAsync(new(ContextImportSourceKind.ResumeText, "Resume text", "Pasted resume text", "p1", scope));
+        Assert.True(result.IsSuccess);
+        Assert.All(result.Candidates, c => Assert.Equal((scope, profileId, "ResumeText", "Pasted resume text", CandidateReviewState.Unapproved),
+            (c.Scope, c.MeetingProfileId, c.SourceKind, c.SourceDescription, c.ReviewState)));
+        Assert.Empty(await _store.ListPersonalContextEntriesAsync("p1"));
+
+        var approval = await service.ApproveAsync(result.Candidates[0], "p1");
+        var rejected = service.Reject(result.Candidates[1]);
+        var lateApproval = await service.ApproveAsync(rejected, "p1");
 
         Assert.Equal((true, false, CandidateReviewState.Approved), (approval.Persisted, approval.WasDuplicate, approval.Candidate.ReviewState));
+        Assert.Equal((CandidateReviewState.Rejected, false), (lateApproval.Candidate.ReviewState, lateApproval.Persisted));
         var entry = Assert.Single(await _store.ListPersonalContextEntriesAsync("p1"));
-        Assert.Equal((scope, storedProfileId, "Team lead", "Led a team of five.", "ResumeText", true),
-            (entry.Scope, entry.MeetingProfileId, entry.Title, entry.Content, entry.SourceKind, entry.IsActive));
+        Assert.Equal((scope, profileId, "WorkExperience", "Team lead", "Led a team of five.", "lead", true),
+            (entry.Scope, entry.MeetingProfileId, entry.Category, entry.Title, entry.Content, entry.Tags.Single(), entry.IsActive));
+    }
+
+    [Fact]
+    public async Task Blank_text_sends_nothing_and_a_provider_failure_is_passed_on()
+    {
+        var handler = new StubHttpHandler("quota exceeded", HttpStatusCode.PaymentRequired);
+        var service = Service(handler);
+
+        var blank = await service.ExtractCandidatesAsync(new(ContextImportSourceKind.JobDescriptionText, "  ", "", "p1", PersonalContextScope.InterviewProfile));
+        Assert.Empty(handler.Requests);
+        var failed = await service.ExtractCandidatesAsync(new(ContextImportSourceKind.JobDescriptionText, "Job", "", "p1", PersonalContextScope.InterviewProfile));
+
+        Assert.False(blank.IsSuccess);
+        Assert.NotEmpty(blank.ErrorMessage);
+        Assert.Equal((false, "OpenAI billing or quota is unavailable: quota exceeded", 0), (failed.IsSuccess, failed.ErrorMessage, failed.Candidates.Count));
     }
 
     [Fact]
     public async Task Approving_content_already_in_the_library_is_skipped_as_a_duplicate()
     {
-        await _service.ApproveAsync(Candidate(PersonalContextScope.Reusable, null), null);
+        var service = Service(new StubHttpHandler("{}"));
+        CandidatePersonalContextEntry Candidate(PersonalContextScope scope, string? profileId, string content)
+            => new("WorkExperience", "Team lead", content, [], "ResumeText", "Pasted resume text", scope, profileId, 0.8, CandidateReviewState.Unapproved);
+        await service.ApproveAsync(Candidate(PersonalContextScope.Reusable, null, "Led a team of five."), null);
 
-        var again = await _service.ApproveAsync(Candidate(PersonalContextScope.InterviewProfile, "p1", " led a team of FIVE "), "p1");
+        var again = await service.ApproveAsync(Candidate(PersonalContextScope.InterviewProfile, "p1", " led a team of FIVE "), "p1");
 
         Assert.Equal((false, true, CandidateReviewState.Approved), (again.Persisted, again.WasDuplicate, again.Candidate.ReviewState));
         Assert.Single(await _store.ListPersonalContextEntriesAsync("p1"));
     }
 
     [Fact]
-    public async Task Rejected_or_already_decided_candidates_are_never_written()
+    public async Task Onboarding_without_answers_fails_without_a_request()
     {
-        var rejected = _service.Reject(Candidate(PersonalContextScope.Reusable, null));
-        var approval = await _service.ApproveAsync(rejected, "p1");
+        var handler = new StubHttpHandler("{}");
 
-        Assert.Equal(CandidateReviewState.Rejected, rejected.ReviewState);
-        Assert.Equal((rejected, false, false), (approval.Candidate, approval.Persisted, approval.WasDuplicate));
-        Assert.Empty(await _store.ListPersonalContextEntriesAsync("p1"));
-    }
-
-    [Fact]
-    public async Task Onboarding_answers_become_reusable_candidates_and_no_answers_fail_without_a_call()
-    {
-        var question = new GuidedOnboardingQuestion("Skill", "Which skills?");
-
-        var empty = await _service.ExtractGuidedOnboardingCandidatesAsync(new("p1", [], "Guided voice onboarding interview"));
-        var result = await _service.ExtractGuidedOnboardingCandidatesAsync(new("p1", [new(question, "SQL and C#")], "Guided voice onboarding interview"));
-
-        Assert.False(empty.IsSuccess);
-        Assert.Equal(1, _provider.Calls);
-        var candidate = Assert.Single(result.Candidates);
-        Assert.Equal((PersonalContextScope.Reusable, null, "Guided voice onboarding interview", CandidateReviewState.Unapproved),
-            (candidate.Scope, candidate.MeetingProfileId, candidate.SourceDescription, candidate.ReviewState));
-    }
-
-    [Fact]
-    public async Task Onboarding_extraction_needs_a_provider_that_supports_it()
-    {
-        var service = new ContextImportService(_store, new PlainProvider());
-
-        var result = await service.ExtractGuidedOnboardingCandidatesAsync(new("", [new(new("Skill", "Which skills?"), "SQL")], "Guided"));
+        var result = await Service(handler).ExtractGuidedOnboardingCandidatesAsync(new("p1", [], "Guided voice onboarding interview"));
 
         Assert.False(result.IsSuccess);
-    }
-
-    private sealed class FakeProvider : IContextCandidateExtractionProvider, IGuidedOnboardingCandidateExtractionProvider
-    {
-        public string? Failure { get; set; }
-        public int Calls { get; private set; }
-
-        public Task<ContextExtractionProviderResult> ExtractAsync(ContextImportRequest request, CancellationToken cancellationToken = default) => Result();
-
-        public Task<ContextExtractionProviderResult> ExtractGuidedOnboardingAsync(GuidedOnboardingExtractionRequest request, CancellationToken cancellationToken = default) => Result();
-
-        private Task<ContextExtractionProviderResult> Result()
-        {
-            Calls++;
-            return Task.FromResult(Failure is null
-                ? new ContextExtractionProviderResult(true, [new("WorkExperience", "Team lead", "Led a team of five.", ["lead"], CandidateContextKind.PersonalFact, 0.8)])
-                : ContextExtractionProviderResult.Failure(Failure));
-        }
-    }
-
-    private sealed class PlainProvider : IContextCandidateExtractionProvider
-    {
-        public Task<ContextExtractionProviderResult> ExtractAsync(ContextImportRequest request, CancellationToken cancellationToken = default)
-            => throw new InvalidOperationException("not expected");
+        Assert.Empty(handler.Requests);
     }
 }

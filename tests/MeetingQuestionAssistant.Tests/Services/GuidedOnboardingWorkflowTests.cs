@@ -1,5 +1,8 @@
 using MeetingQuestionAssistant.Core.Models;
 using MeetingQuestionAssistant.Core.Services;
+using MeetingQuestionAssistant.Infrastructure.AI;
+using MeetingQuestionAssistant.Infrastructure.WinSqlite;
+using MeetingQuestionAssistant.Tests.AI;
 using Xunit;
 
 namespace MeetingQuestionAssistant.Tests.Services;
@@ -10,17 +13,33 @@ public sealed class GuidedOnboardingWorkflowTests
         => new(AudioSourceKind.LocalMicrophone, final ? TranscriptEventType.FinalTranscript : TranscriptEventType.PartialTranscript, text, "s1");
 
     [Fact]
-    public void Partials_are_only_shown_and_finals_are_appended_to_the_editable_answer()
+    public async Task Spoken_answers_become_reusable_review_candidates()
     {
         var workflow = new GuidedOnboardingWorkflow();
         workflow.Start();
-
+        var first = workflow.CurrentQuestion!;
         workflow.CaptureTranscript(Heard("I build", false));
         Assert.Equal(("I build", ""), (workflow.LivePartialTranscript, workflow.EditableAnswer));
         workflow.CaptureTranscript(Heard("I build APIs.", true));
         workflow.CaptureTranscript(Heard("Mostly in C#.", true));
-
         Assert.Equal(("", "I build APIs. Mostly in C#."), (workflow.LivePartialTranscript, workflow.EditableAnswer));
+        while (workflow.State == GuidedOnboardingState.Questioning)
+            workflow.Next();
+
+        // As the page joins them: the import service over the store and the OpenAI extraction provider.
+        var handler = new StubHttpHandler(StubHttpHandler.Envelope(
+            """{"candidates":[{"category":"Skill","title":"APIs in C#","content":"Builds APIs, mostly in C#.","tags":[],"context_kind":"personal_fact","confidence":0.9}]}"""));
+        var provider = new OpenAiResponsesContextExtractionProvider(new HttpClient(handler));
+        provider.Configure(StubHttpHandler.Configuration);
+        var service = new ContextImportService(new WinSqliteMeetingDataStore(Path.Combine(Path.GetTempPath(), "unused.db")), provider);
+        var result = await service.ExtractGuidedOnboardingCandidatesAsync(new("p1", workflow.Answers, "Guided voice onboarding interview"));
+
+        var sent = Assert.Single(handler.Input.EnumerateArray());
+        Assert.Equal((first.Topic, first.Prompt, "I build APIs. Mostly in C#."),
+            (sent.GetProperty("topic").GetString(), sent.GetProperty("question").GetString(), sent.GetProperty("answer").GetString()));
+        var candidate = Assert.Single(result.Candidates);
+        Assert.Equal(("Builds APIs, mostly in C#.", PersonalContextScope.Reusable, null, "GuidedOnboarding", CandidateReviewState.Unapproved),
+            (candidate.Content, candidate.Scope, candidate.MeetingProfileId, candidate.SourceKind, candidate.ReviewState));
     }
 
     [Fact]
