@@ -63,7 +63,7 @@ public sealed class ApplicationUpdatePromptCoordinator : IDisposable
                 ? "Unavailable"
                 : status.HttpStatusCode is not null
                     ? $"HTTP {status.HttpStatusCode}; row {(status.BetaRowReturned ? "returned" : "missing")}; parse {(status.ParseSucceeded ? "succeeded" : "failed")}"
-                    : status.FailureCategory;
+                    : status.FailureCategory ?? "Loaded";
             // A missing manifest leaves the decision as None and schedules no dialog; the failure
             // category comes from the status when there is one.
             if (manifest is null)

@@ -268,8 +268,8 @@ public sealed class AuthenticationViewModel : ObservableObject
             // sign-in with the service's message shown as information.
             if (result.RequiresEmailConfirmation)
             {
-                SetStatus(result.UserMessage, isError: false);
                 IsSignUpMode = false;
+                SetStatus(result.UserMessage, isError: false);
                 return;
             }
 

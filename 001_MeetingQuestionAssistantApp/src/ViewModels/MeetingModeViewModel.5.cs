@@ -721,6 +721,9 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // The flag is set before any await. A state change that arrives during finalization then
         // stops queuing new per-item writes, and a second finalize call returns early.
         _historySessionFinalized = true;
+        // Every queued per-item write completes first, so an older snapshot never lands over the
+        // final items and the session is queryable as finalized only after them.
+        await _historyWriteTail;
         if (_engine is not null)
         {
             foreach (DetectedQuestion question in _engine.History)
@@ -746,8 +749,6 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
         try
         {
-            // Ensure every queued per-item write completes before the session is queryable as finalized.
-            await _historyWriteTail;
             await _dataStore.FinalizeMeetingHistorySessionAsync(
                 sessionId,
                 DateTimeOffset.UtcNow,

@@ -55,6 +55,8 @@ public sealed partial class MeetingModeViewModel
             _preparedAnswerSemanticMatcher, MeaningBasedPreparedAnswerMatchingEnabled, _clock);
         _engine = engine;
         engine.StateChanged += OnEngineStateChanged;
+        // The empty first snapshot clears the previous meeting's question and answer from the overlay.
+        OnEngineStateChanged(engine, EventArgs.Empty);
         IsEngineHealthy = true;
         SessionStartupStage = "engine_started";
         await BeginMeetingHistoryAsync(profile);

@@ -32,9 +32,10 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService
         }
     }
 
-    /// <summary>A failed start does not throw: it leaves a Stopped snapshot carrying the error.</summary>
+    /// <summary>A failed start leaves a Stopped snapshot carrying the error, then rethrows.</summary>
     public async Task StartAsync(AudioSourceKind sourceKind, AudioEndpointDevice device, CancellationToken cancellationToken = default)
     {
+        Exception? failure = null;
         await _operationGate.WaitAsync(cancellationToken);
         try
         {
@@ -52,6 +53,7 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService
             }
             catch (Exception exception)
             {
+                failure = exception;
                 lock (_gate)
                 {
                     _sessions.Remove(sourceKind);
@@ -70,6 +72,9 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService
         }
 
         Publish(GetSnapshot(sourceKind));
+        // Callers report a failed start from the exception, after reading the Stopped snapshot.
+        if (failure is not null)
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
     }
 
     public async Task StopAsync(AudioSourceKind sourceKind, CancellationToken cancellationToken = default)

@@ -522,7 +522,7 @@ c.Execute("DELETE FROM prepared_answer_variations WHERE prepared_answer_id=?",id
         try
         {
             if (all) { connection.Execute("DELETE FROM meeting_history_items"); connection.Execute("DELETE FROM meeting_history_sessions"); connection.Execute("DELETE FROM meeting_history_records"); connection.Execute("DELETE FROM transcript_sessions"); }
-            else { connection.Execute("DELETE FROM meeting_history_items WHERE session_id=?", id); connection.Execute("DELETE FROM meeting_history_sessions WHERE id=?", id); }
+            else { connection.Execute("DELETE FROM meeting_history_items WHERE session_id=?", id); connection.Execute("DELETE FROM meeting_history_sessions WHERE id=?", id); connection.Execute("DELETE FROM meeting_history_records WHERE session_id=?", id); connection.Execute("DELETE FROM transcript_sessions WHERE session_id=?", id); }
             connection.Execute("COMMIT");
             return Task.CompletedTask;
         }

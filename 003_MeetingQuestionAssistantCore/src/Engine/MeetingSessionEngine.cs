@@ -42,6 +42,7 @@ public sealed partial class MeetingSessionEngine : IAsyncDisposable
     private readonly Channel<TranscriptEvent> _events = Channel.CreateUnbounded<TranscriptEvent>(new UnboundedChannelOptions { SingleReader = true });
     private readonly CancellationTokenSource _shutdown = new();
     private readonly object _gate = new();
+    private readonly object _notifyGate = new();
     private readonly List<DetectedQuestion> _questions = [];
     private readonly List<ConversationTurn> _turns = [];
     private readonly List<string> _diagnostics = [];
@@ -72,7 +73,7 @@ public sealed partial class MeetingSessionEngine : IAsyncDisposable
         _processing = Task.Run(ProcessAsync);
     }
 
-    /// <summary>Raised after every change, on whichever thread made it.</summary>
+    /// <summary>Raised after every change, on whichever thread made it, one at a time.</summary>
     public event EventHandler? StateChanged;
 
     public IReadOnlyList<DetectedQuestion> History
@@ -403,7 +404,12 @@ public sealed partial class MeetingSessionEngine : IAsyncDisposable
         if (_diagnostics.Count > DiagnosticsLimit) _diagnostics.RemoveAt(0);
     }
 
-    private void OnStateChanged() => StateChanged?.Invoke(this, EventArgs.Empty);
+    // Raised from the queue and from answer tasks; one at a time, so the snapshots a handler takes
+    // (and what it posts or writes from them) keep the order they were taken in.
+    private void OnStateChanged()
+    {
+        lock (_notifyGate) StateChanged?.Invoke(this, EventArgs.Empty);
+    }
 
     private double MillisecondsSince(TimeSpan start) => (_clock.Elapsed - start).TotalMilliseconds;
 
@@ -431,7 +437,7 @@ public sealed partial class MeetingSessionEngine : IAsyncDisposable
     }
 
     private static string DisplayAnswer(DetectedQuestion question) =>
-        question is { State: QuestionState.Complete, AnswerSource: AnswerSource.None }
+        question is { State: QuestionState.Complete or QuestionState.Abandoned, AnswerSource: AnswerSource.None }
             ? "No answer is available for this question."
             : question.AnswerText;
 
