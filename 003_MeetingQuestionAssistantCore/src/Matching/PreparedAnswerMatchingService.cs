@@ -67,7 +67,9 @@ public sealed class PreparedAnswerMatchingService(IMeetingDataStore dataStore, I
         var terms = PreparedAnswerMatcher.Terms(actionableQuestion);
         var shortlist = (await dataStore.ListPreparedAnswersAsync(meetingProfileId, false, cancellationToken))
             .Where(answer => answer.IsEnabled)
-            .OrderByDescending(answer => answer.Variations.Select(x => x.VariationText).Append(answer.CanonicalQuestion).Max(phrase => Overlap(terms, phrase)))
+            // Ordered by the local lexical score only to pick the shortlist; the provider decides on meaning.
+            .OrderByDescending(answer => answer.Variations.Select(x => x.VariationText).Append(answer.CanonicalQuestion)
+                .Max(phrase => PreparedAnswerMatcher.Dice(terms, PreparedAnswerMatcher.Terms(phrase))))
             .Take(ShortlistLimit)
             .ToArray();
         var attempt = noMatch with
@@ -143,12 +145,5 @@ public sealed class PreparedAnswerMatchingService(IMeetingDataStore dataStore, I
             ExactAnswer = chosen.ExactAnswer,
             FinalDecision = "Accepted meaning-based match"
         };
-    }
-
-    // Shared content words (Dice), only to order the shortlist; the provider decides on meaning.
-    private static double Overlap(IReadOnlySet<string> terms, string phrase)
-    {
-        var other = PreparedAnswerMatcher.Terms(phrase);
-        return terms.Count + other.Count == 0 ? 0 : 2.0 * terms.Count(other.Contains) / (terms.Count + other.Count);
     }
 }

@@ -56,7 +56,8 @@ public sealed class PreparedAnswerMatcher
             .Select(word => word.Length > 3 && word.EndsWith('s') && !word.EndsWith("ss") ? word[..^1] : word)
             .ToHashSet(StringComparer.Ordinal);
 
-    private static double Dice(IReadOnlySet<string> left, IReadOnlySet<string> right)
+    /// <summary>Shared content words over all content words of both sides (the Dice coefficient).</summary>
+    internal static double Dice(IReadOnlySet<string> left, IReadOnlySet<string> right)
         => left.Count + right.Count == 0 ? 0 : 2.0 * left.Count(right.Contains) / (left.Count + right.Count);
 
     private static SavedAnswerLookupResult Match(SavedQuestionEntry entry, PreparedAnswerMatchMethod method, string phrase, double confidence, double runnerUp)
