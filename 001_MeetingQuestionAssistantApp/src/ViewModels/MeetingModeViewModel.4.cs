@@ -719,10 +719,15 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             _resolvedDefaultMeetingAudioDisplay = defaultMeetingDevice?.DisplayName ?? string.Empty;
             _resolvedDefaultMicrophoneDisplay = defaultMicrophoneDevice?.DisplayName ?? string.Empty;
 
-            // The current in-memory selection takes precedence over the stored endpoint id; the
-            // stored id is used only when nothing is selected yet, such as on first load.
-            var preferredMeetingId = SelectedMeetingAudioDevice?.Id ?? _runtimeConfigurationStore.Load().MeetingAudioEndpointId;
-            var preferredMicrophoneId = SelectedMicrophoneDevice?.Id ?? _runtimeConfigurationStore.Load().MicrophoneEndpointId;
+            // The current in-memory selection takes precedence over the stored endpoint id and
+            // system-default flag; the stored values are used only when nothing is selected yet,
+            // such as on first load. All are read here, once, because replacing the lists below
+            // clears the bound selections and their setters save over the stored values.
+            var storedConfiguration = _runtimeConfigurationStore.Load();
+            var preferredMeetingId = SelectedMeetingAudioDevice?.Id ?? storedConfiguration.MeetingAudioEndpointId;
+            var preferredMicrophoneId = SelectedMicrophoneDevice?.Id ?? storedConfiguration.MicrophoneEndpointId;
+            var meetingUsesSystemDefault = SelectedMeetingAudioDevice?.IsSystemDefaultOption ?? storedConfiguration.MeetingAudioUsesSystemDefault;
+            var microphoneUsesSystemDefault = SelectedMicrophoneDevice?.IsSystemDefaultOption ?? storedConfiguration.MicrophoneUsesSystemDefault;
             // The selected objects are kept before the device lists are replaced, because clearing
             // and refilling the collections can change what the bound selection points to.
             var previousMeetingSelection = SelectedMeetingAudioDevice;
@@ -741,16 +746,16 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             else
             {
                 // Outside a live session the selection is rebuilt from the fresh list using the
-                // preferred id and the stored system-default flag, then saved so the configuration
+                // preferred id and system-default flag taken above, then saved so the configuration
                 // matches what was resolved.
                 SelectedMeetingAudioDevice = RestoreSelectedDevice(
                     MeetingAudioDevices,
                     preferredMeetingId,
-                    _runtimeConfigurationStore.Load().MeetingAudioUsesSystemDefault);
+                    meetingUsesSystemDefault);
                 SelectedMicrophoneDevice = RestoreSelectedDevice(
                     MicrophoneDevices,
                     preferredMicrophoneId,
-                    _runtimeConfigurationStore.Load().MicrophoneUsesSystemDefault);
+                    microphoneUsesSystemDefault);
                 SaveRuntimeConfiguration();
             }
 
