@@ -307,8 +307,19 @@ public sealed class OpenAiResponsesAnswerProvider :
 
     private static string ExtractError(JsonElement root)
     {
-        // The error may be an object with a message or a plain string; any other shape falls
-        // through to a generic message.
+        // An error event carries its message at the root, and a failed-response event under its
+        // response object. The error may be an object with a message or a plain string; any other
+        // shape falls through to a generic message.
+        if (root.TryGetProperty("message", out var rootMessage) && rootMessage.ValueKind == JsonValueKind.String)
+        {
+            return rootMessage.GetString()!;
+        }
+
+        if (root.TryGetProperty("response", out var failedResponse) && failedResponse.ValueKind == JsonValueKind.Object)
+        {
+            root = failedResponse;
+        }
+
         if (root.TryGetProperty("error", out var error))
         {
             if (error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out var message))

@@ -136,7 +136,21 @@ IDs are stable identifiers paired with their canonical question and variations; 
             JsonSerializer.Serialize(body, JsonOptions),
             System.Text.Encoding.UTF8,
             "application/json");
-        using var response = await _httpClient.SendAsync(message, cancellationToken);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _httpClient.SendAsync(message, cancellationToken);
+        }
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            // A network failure or the client's own timeout is a failed request too; the caller's
+            // cancellation still propagates.
+            return PreparedAnswerSemanticDecision.NoMatch(
+                "http-failure",
+                "Meaning-based matching was unavailable.");
+        }
+
+        using var response = sent;
         // A non-success status ends the call with a NoMatch result and the response body is not
         // read.
         if (!response.IsSuccessStatusCode)
@@ -213,9 +227,14 @@ IDs are stable identifiers paired with their canonical question and variations; 
 
         foreach (var item in output.EnumerateArray())
         {
-            // Every output item is assumed to have a content array; one without it throws
-            // KeyNotFoundException, which the caller turns into the malformed-output result.
-            foreach (var content in item.GetProperty("content").EnumerateArray())
+            // Items without a content array, such as a reasoning model's reasoning item, hold no
+            // text and are skipped.
+            if (!item.TryGetProperty("content", out var contents))
+            {
+                continue;
+            }
+
+            foreach (var content in contents.EnumerateArray())
             {
                 if (content.TryGetProperty("type", out var type) &&
                     type.GetString() == "output_text")

@@ -143,7 +143,14 @@ Never invent facts about the candidate. Use low confidence when evidence is insu
 
         foreach (var item in output.EnumerateArray())
         {
-            foreach (var content in item.GetProperty("content").EnumerateArray())
+            // Items without a content array, such as a reasoning model's reasoning item, hold no
+            // text and are skipped.
+            if (!item.TryGetProperty("content", out var contents))
+            {
+                continue;
+            }
+
+            foreach (var content in contents.EnumerateArray())
             {
                 // Both type and text are tested with TryGetProperty, so a content entry without
                 // text is skipped instead of throwing.

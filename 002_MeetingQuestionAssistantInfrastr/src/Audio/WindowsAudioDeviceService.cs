@@ -43,6 +43,8 @@ public sealed class WindowsAudioDeviceService : IAudioDeviceService, IDisposable
             // unplugged or not-present devices are left out.
             foreach (var device in _enumerator.EnumerateAudioEndPoints(dataFlow, DeviceState.Active))
             {
+                // As in ResolveDefaultDeviceAsync, each device is disposed once its values are copied.
+                using var endpoint = device;
                 cancellationToken.ThrowIfCancellationRequested();
                 devices.Add(ToEndpointDevice(
                     device,

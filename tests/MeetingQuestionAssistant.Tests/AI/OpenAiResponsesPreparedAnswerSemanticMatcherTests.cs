@@ -66,10 +66,28 @@ public sealed class OpenAiResponsesPreparedAnswerSemanticMatcherTests
     }
 
     [Fact]
-    public async Task A_failed_request_gives_no_match()
+    public async Task A_reasoning_item_before_the_message_is_skipped()
+    {
+        var (decision, _) = await MatchAsync(StubHttpHandler.WithReasoningItem(Decision()));
+
+        Assert.Equal(("pa-company", true), (decision.MatchedPreparedAnswerId, decision.IsMatch));
+    }
+
+    [Fact]
+    public async Task A_failed_or_unreachable_request_gives_no_match()
     {
         var (decision, _) = await MatchAsync("{}", HttpStatusCode.BadGateway);
-
         Assert.Equal(("http-failure", false), (decision.ReasonCode, decision.IsMatch));
+
+        var offline = new OpenAiResponsesPreparedAnswerSemanticMatcher(new HttpClient(new UnreachableHandler()));
+        offline.Configure(StubHttpHandler.Configuration);
+        decision = await offline.MatchAsync(Request);
+        Assert.Equal(("http-failure", false), (decision.ReasonCode, decision.IsMatch));
+    }
+
+    private sealed class UnreachableHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => throw new HttpRequestException("No route to host.");
     }
 }

@@ -50,6 +50,20 @@ public sealed class OpenAiResponsesQuestionAnalysisProviderTests
                 .Select(turn => $"{turn.GetProperty("source").GetString()}/{turn.GetProperty("truth_strength").GetString()}"));
     }
 
+    [Fact]
+    public async Task A_reasoning_item_before_the_message_is_skipped()
+    {
+        var (provider, _) = Create(StubHttpHandler.WithReasoningItem(StubHttpHandler.Envelope(
+            """
+            {"contains_actionable_question":true,"normalized_question":"Why this role?","requested_subtopics":[],
+             "context_hint":"standalone","confidence":0.9,"reason":"A direct question.","evidence":"why"}
+            """)));
+
+        var result = await provider.AnalyzeAsync(Request);
+
+        Assert.Equal((true, "Why this role?"), (result.IsSuccess, result.NormalizedQuestion));
+    }
+
     [Theory]
     [InlineData("{}", HttpStatusCode.ServiceUnavailable, "Question analyzer request failed (503).")]
     [InlineData("""{"output":[]}""", HttpStatusCode.OK, "Malformed structured question analysis")]

@@ -25,6 +25,10 @@ internal sealed class StubHttpHandler(string responseBody, HttpStatusCode status
         output = new[] { new { type = "message", content = new[] { new { type = "output_text", text = outputText } } } }
     });
 
+    /// <summary>An envelope as a reasoning model sends it: a reasoning item, with no content, before the message.</summary>
+    public static string WithReasoningItem(string envelope) =>
+        envelope.Replace("""{"output":[""", """{"output":[{"type":"reasoning","summary":[]},""");
+
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Requests.Add((request.RequestUri, request.Headers.Authorization?.ToString(),

@@ -155,6 +155,8 @@ public sealed class WinSqliteMeetingDataStoreTests : IAsyncLifetime
 
         Assert.Equal(2, (await _store.ListPreparedAnswersAsync("p1")).Count);
         await Assert.ThrowsAsync<ArgumentException>(() => _store.UpsertPreparedAnswerAsync(Answer("Other?", PreparedAnswerScope.InterviewProfile, null)));
+        // A reusable answer is stored without its caller's profile, so it is a duplicate all the same.
+        await Assert.ThrowsAsync<ArgumentException>(() => _store.UpsertPreparedAnswerAsync(Answer("Why us?", PreparedAnswerScope.Reusable, "p1")));
     }
 
     [Fact]
