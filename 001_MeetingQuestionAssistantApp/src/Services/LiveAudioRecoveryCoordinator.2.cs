@@ -60,7 +60,10 @@ public sealed class LiveAudioRecoveryCoordinator : IAsyncDisposable
         // Unsubscribing first keeps a repeated Start from attaching the handlers twice.
         StopSubscriptions();
         // The linked source lets StopAsync cancel debounce timers and recoveries without
-        // cancelling the caller's token.
+        // cancelling the caller's token. A source left by a Start without StopAsync is cancelled
+        // and released first, so its timers and recoveries end with it.
+        _sessionCancellation?.Cancel();
+        _sessionCancellation?.Dispose();
         _sessionCancellation = CancellationTokenSource.CreateLinkedTokenSource(sessionCancellation);
         Configure(_domains[AudioSourceKind.RemoteMeetingAudio], remoteSelection, remoteOptions);
         Configure(_domains[AudioSourceKind.LocalMicrophone], microphoneSelection, microphoneOptions);
@@ -199,9 +202,12 @@ public sealed class LiveAudioRecoveryCoordinator : IAsyncDisposable
             // resolved ID as a fallback if capture reports no device.
             domain.PreviousResolvedEndpointId = _capture.GetSnapshot(domain.SourceKind).SelectedDevice?.Id ?? domain.ResolvedEndpointId;
             // Transcription is stopped before capture, so the session never reads from a capture
-            // backend that has already been torn down.
-            await _transcription.StopAsync(domain.SourceKind, cancellationToken);
-            await _capture.StopAsync(domain.SourceKind, cancellationToken);
+            // backend that has already been torn down. Like the cleanup below, teardown is
+            // best-effort: a failed stop is reported and the retries still run.
+            try { await _transcription.StopAsync(domain.SourceKind, cancellationToken); }
+            catch (Exception exception) when (exception is not OperationCanceledException) { domain.LastFailureReason = exception.Message; }
+            try { await _capture.StopAsync(domain.SourceKind, cancellationToken); }
+            catch (Exception exception) when (exception is not OperationCanceledException) { domain.LastFailureReason = exception.Message; }
             domain.LastResult = "Old Azure session and capture backend stopped/disposed.";
             Publish(domain);
 

@@ -35,9 +35,8 @@ public sealed class ContextImportCandidateViewModel(CandidatePersonalContextEntr
     public string ReviewState => _candidate.ReviewState.ToString();
 
     /// <summary>
-    /// A replaced candidate is unselected, so it is not imported again in the same pass. Only
-    /// Candidate, ReviewState and Scope are notified, so other bound fields keep their old values
-    /// on screen.
+    /// A replaced candidate is unselected, so it is not imported again in the same pass. Every
+    /// field read from the candidate is notified, so the screen shows the new one whole.
     /// </summary>
     public void Replace(CandidatePersonalContextEntry candidate)
     {
@@ -46,5 +45,11 @@ public sealed class ContextImportCandidateViewModel(CandidatePersonalContextEntr
         OnPropertyChanged(nameof(Candidate));
         OnPropertyChanged(nameof(ReviewState));
         OnPropertyChanged(nameof(Scope));
+        OnPropertyChanged(nameof(Category));
+        OnPropertyChanged(nameof(Title));
+        OnPropertyChanged(nameof(Content));
+        OnPropertyChanged(nameof(Tags));
+        OnPropertyChanged(nameof(Source));
+        OnPropertyChanged(nameof(Confidence));
     }
 }

@@ -112,9 +112,6 @@ public sealed class FeedbackViewModel : ObservableObject
             return;
         }
 
-        // Unlike authentication, there is no catch here. An exception from the service propagates
-        // to the command after IsBusy is reset, and the "Sending feedback..." status stays on
-        // screen.
         IsBusy = true;
         SetStatus("Sending feedback...", isError: false);
         try
@@ -131,6 +128,12 @@ public sealed class FeedbackViewModel : ObservableObject
                 Title = string.Empty;
                 Description = string.Empty;
             }
+        }
+        catch (Exception)
+        {
+            // As in authentication, a failing service gives the generic message and no exception
+            // text; the fields are kept for a retry.
+            SetStatus("Unable to send feedback right now. Please try again.", isError: true);
         }
         finally
         {

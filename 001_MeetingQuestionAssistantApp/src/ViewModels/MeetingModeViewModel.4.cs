@@ -242,8 +242,10 @@ public sealed partial class MeetingModeViewModel : ObservableObject
                 SelectedPersonalContextScope = value.Scope == PersonalContextScope.Reusable
                     ? "Reusable"
                     : "Selected interview profile";
-                OnPropertyChanged(nameof(CanEditPersonalContextScope));
             }
+
+            // Raised for a cleared selection too, which makes the scope editable for a new entry.
+            OnPropertyChanged(nameof(CanEditPersonalContextScope));
         }
     }
 

@@ -263,6 +263,13 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // candidates is extracted again on every pass.
         if (fingerprint == _lastProfileExtractionFingerprint && ContextImportCandidates.Count > 0)
         {
+            // Company and Role may have been edited since that analysis, and later steps save from
+            // the draft.
+            _profileDraft = _profileDraft with
+            {
+                Company = DraftCompany.Trim(),
+                Role = DraftRole.Trim()
+            };
             ProfileCreationStatus = "Existing analysis reused; source content has not changed.";
             return true;
         }
