@@ -86,11 +86,11 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         set
         {
             // NaN or infinite input would survive Math.Clamp, so it falls back to the default
-            // opacity instead. Finite values are kept between MinimumSessionOpacity and 1.0. A
-            // bound value of 1.7 is stored as 1.0.
+            // opacity instead. Finite values are kept between MinimumSessionOpacity and
+            // MaximumSessionOpacity. A bound value of 1.7 is stored as 1.0.
             var normalized = double.IsNaN(value) || double.IsInfinity(value)
                 ? DefaultSessionWindowPreferences().Opacity
-                : Math.Clamp(value, MinimumSessionOpacity, 1.0);
+                : Math.Clamp(value, MinimumSessionOpacity, MaximumSessionOpacity);
             if (SetProperty(ref _sessionOpacity, normalized))
             {
                 OnPropertyChanged(nameof(SessionOpacityPercent));
