@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             Hide();
             _viewModel.RecordLiveWindowDiagnostics(
                 hostIsLive: true,
-                childIsLive: _sessionWindow.ShowInTaskbar,
+                sessionWindowShowInTaskbar: _sessionWindow.ShowInTaskbar,
                 workspaceVisibility: Visibility,
                 workspaceShowInTaskbar: ShowInTaskbar);
             _sessionWindow.Activate();
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         Activate();
         _viewModel.RecordLiveWindowDiagnostics(
             hostIsLive: false,
-            childIsLive: false,
+            sessionWindowShowInTaskbar: false,
             workspaceVisibility: Visibility,
             workspaceShowInTaskbar: ShowInTaskbar);
     }

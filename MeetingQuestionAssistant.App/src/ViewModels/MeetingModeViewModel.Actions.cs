@@ -21,8 +21,7 @@ public sealed partial class MeetingModeViewModel
             if (_shutdownRequested)
             {
                 _logger.LogInformation("Session start suppressed because application shutdown is in progress.");
-                operation = Task.CompletedTask;
-                return operation;
+                return Task.CompletedTask;
             }
 
             // A session that is already live, or that still holds an engine, counts as started. A
@@ -30,8 +29,7 @@ public sealed partial class MeetingModeViewModel
             if (IsLiveSessionMode || _engine is not null)
             {
                 _logger.LogInformation("Duplicate session start suppressed for active generation {SessionGeneration}.", _sessionGeneration);
-                operation = Task.CompletedTask;
-                return operation;
+                return Task.CompletedTask;
             }
 
             // Callers that arrive while a start is still running get the same task back. They all
@@ -49,8 +47,7 @@ public sealed partial class MeetingModeViewModel
             if (operation is not null && !operation.IsCompleted)
             {
                 _logger.LogInformation("Session start suppressed while end operation is in progress for generation {SessionGeneration}.", _sessionGeneration);
-                operation = Task.CompletedTask;
-                return operation;
+                return Task.CompletedTask;
             }
 
             // Only the newest start owns a cancellation source. The old one is disposed here
@@ -249,8 +246,7 @@ public sealed partial class MeetingModeViewModel
             if (_engine is null && !IsLiveSessionMode && _sessionStartOperation is not { IsCompleted: false })
             {
                 _logger.LogInformation("Session end request from {EndSource} was already satisfied for generation {SessionGeneration}.", endReason, _sessionGeneration);
-                operation = Task.CompletedTask;
-                return operation;
+                return Task.CompletedTask;
             }
 
             _sessionEndOperation = EndSessionOwnedAsync(endReason, interrupted);
@@ -334,10 +330,10 @@ public sealed partial class MeetingModeViewModel
             $"Cleanup result: {result.Outcome}; timestamp UTC: {result.Timestamp:O}; Win32 error: {result.Win32ErrorCode?.ToString() ?? "none"}";
     }
 
-    public void RecordLiveWindowDiagnostics(bool hostIsLive, bool childIsLive, Visibility workspaceVisibility, bool workspaceShowInTaskbar)
+    public void RecordLiveWindowDiagnostics(bool hostIsLive, bool sessionWindowShowInTaskbar, Visibility workspaceVisibility, bool workspaceShowInTaskbar)
     {
         PrivacyDiagnostics += Environment.NewLine +
-            $"Live session: {hostIsLive}; SessionWindow ShowInTaskbar: {childIsLive}; MainWindow visibility: {workspaceVisibility}; MainWindow ShowInTaskbar: {workspaceShowInTaskbar}";
+            $"Live session: {hostIsLive}; SessionWindow ShowInTaskbar: {sessionWindowShowInTaskbar}; MainWindow visibility: {workspaceVisibility}; MainWindow ShowInTaskbar: {workspaceShowInTaskbar}";
     }
 
     /// <summary>

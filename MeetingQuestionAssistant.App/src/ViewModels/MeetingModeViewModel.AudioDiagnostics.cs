@@ -19,16 +19,15 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             // The resolved device from the snapshot is preferred because capture may settle on a
             // different endpoint than the one requested; the requested name is used only when none
             // was resolved.
-            string text = snapshot.SelectedDevice?.DisplayName ?? selectedDevice.DisplayName;
-            return DescribeSource(sourceKind) + " started on " + text + ".";
+            string deviceName = snapshot.SelectedDevice?.DisplayName ?? selectedDevice.DisplayName;
+            return DescribeSource(sourceKind) + " started on " + deviceName + ".";
         }
         catch (Exception exception)
         {
             // The snapshot is still read and applied after a failure so the view shows the
             // service's failed state and last error rather than stale values.
             _logger.LogError(exception, "Starting {AudioSource} audio failed.", sourceKind);
-            AudioCaptureSnapshot snapshot2 = _audioCaptureService.GetSnapshot(sourceKind);
-            ApplyAudioSnapshot(snapshot2);
+            ApplyAudioSnapshot(_audioCaptureService.GetSnapshot(sourceKind));
             return DescribeSource(sourceKind) + " failed: " + exception.Message;
         }
     }
@@ -65,25 +64,25 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // Each device list carries one extra entry beyond the real endpoints, so one is
         // subtracted; Math.Max keeps the count at zero rather than -1 when a list is empty. A list
         // of 3 entries reports 2 devices.
-        int num = Math.Max(0, MeetingAudioDevices.Count - 1);
-        int num2 = Math.Max(0, MicrophoneDevices.Count - 1);
-        string text = $"Audio devices refreshed. Outputs: {num}, microphones: {num2}. Default output: {DescribeDefaultDevice(defaultMeetingDevice)}. Default microphone: {DescribeDefaultDevice(defaultMicrophoneDevice)}.";
+        int outputCount = Math.Max(0, MeetingAudioDevices.Count - 1);
+        int microphoneCount = Math.Max(0, MicrophoneDevices.Count - 1);
+        string status = $"Audio devices refreshed. Outputs: {outputCount}, microphones: {microphoneCount}. Default output: {DescribeDefaultDevice(defaultMeetingDevice)}. Default microphone: {DescribeDefaultDevice(defaultMicrophoneDevice)}.";
         // The warning is added when either source reports zero, not only when both do.
-        if (num == 0 || num2 == 0)
+        if (outputCount == 0 || microphoneCount == 0)
         {
-            text += " Windows reported no active endpoints for one or more sources.";
+            status += " Windows reported no active endpoints for one or more sources.";
         }
-        return text;
+        return status;
     }
 
     private string FormatAudioDiagnostics(AudioCaptureSnapshot snapshot, IReadOnlyCollection<AudioEndpointDevice> availableDevices)
     {
-        string text = snapshot.SelectedDevice?.DisplayName ?? "None";
+        string resolvedDeviceName = snapshot.SelectedDevice?.DisplayName ?? "None";
         AudioEndpointDevice requestedDevice = snapshot.RequestedDevice;
         // System-default option entries are excluded so the count matches real endpoints, in line
         // with the refresh status counts.
-        int num = availableDevices.Count((AudioEndpointDevice audioDevice) => !audioDevice.IsSystemDefaultOption);
-        string text2 = snapshot.NativeFormat?.DisplayName ?? "Not started";
+        int availableDeviceCount = availableDevices.Count((AudioEndpointDevice audioDevice) => !audioDevice.IsSystemDefaultOption);
+        string nativeFormatName = snapshot.NativeFormat?.DisplayName ?? "Not started";
         AudioCaptureBackendDiagnostics backendDiagnostics = snapshot.Metrics.BackendDiagnostics;
 
         // Backend endpoint IDs take precedence over the device model's IDs; the model's ID is
@@ -92,15 +91,15 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         {
             "Requested endpoint: " + (requestedDevice?.DisplayName ?? "None"),
             "Requested endpoint ID: " + (string.IsNullOrWhiteSpace(backendDiagnostics.RequestedEndpointId) ? requestedDevice?.Id ?? "None" : backendDiagnostics.RequestedEndpointId),
-            "Resolved capture endpoint: " + text,
+            "Resolved capture endpoint: " + resolvedDeviceName,
             "Resolved endpoint ID: " + (string.IsNullOrWhiteSpace(backendDiagnostics.ResolvedEndpointId) ? snapshot.SelectedDevice?.Id ?? "None" : backendDiagnostics.ResolvedEndpointId),
             "Endpoint friendly name: " + (string.IsNullOrWhiteSpace(backendDiagnostics.FriendlyName) ? "None" : backendDiagnostics.FriendlyName),
             "Device friendly name: " + (string.IsNullOrWhiteSpace(backendDiagnostics.DeviceFriendlyName) ? "None" : backendDiagnostics.DeviceFriendlyName),
             "Endpoint data flow/state: " + (string.IsNullOrWhiteSpace(backendDiagnostics.EndpointDataFlow) ? "None" : backendDiagnostics.EndpointDataFlow) + " / " + (string.IsNullOrWhiteSpace(backendDiagnostics.EndpointState) ? "None" : backendDiagnostics.EndpointState),
             "Capture implementation: " + (string.IsNullOrWhiteSpace(backendDiagnostics.CaptureImplementation) ? "Not started" : backendDiagnostics.CaptureImplementation),
             "State: " + snapshot.StatusText,
-            $"Available devices: {num}",
-            "Native format: " + text2,
+            $"Available devices: {availableDeviceCount}",
+            "Native format: " + nativeFormatName,
             "Capture started: " + (backendDiagnostics.StartedAt?.ToLocalTime().ToString("HH:mm:ss.fff") ?? "None"),
             $"DataAvailable callbacks: {backendDiagnostics.DataAvailableCallbackCount}",
             "Last callback: " + (backendDiagnostics.LastDataAvailableAt?.ToLocalTime().ToString("HH:mm:ss.fff") ?? "None"),
@@ -122,20 +121,20 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         };
         // Recovery lines appear only once a recovery snapshot has been recorded for this source;
         // before that the output has no recovery section at all.
-        if (_audioRecoverySnapshots.TryGetValue(snapshot.SourceKind, out var value))
+        if (_audioRecoverySnapshots.TryGetValue(snapshot.SourceKind, out var recovery))
         {
             lines.AddRange(new[]{
-                "Recovery selection mode: " + (value.UsesSystemDefault ? "System default" : "Explicit endpoint ID"),
-                "Recovery requested endpoint ID: " + value.RequestedEndpointId,
-                "Recovery previous/new resolved IDs: " + (value.PreviousResolvedEndpointId ?? "None") + " / " + (value.ResolvedEndpointId ?? "None"),
-                "Recovery notification: " + (string.IsNullOrWhiteSpace(value.LastNotification) ? "None" : value.LastNotification),
-                "Recovery notification endpoint ID: " + (value.NotificationEndpointId ?? "None"),
-                $"Recovery generation/state: {value.Generation} / {value.State}",
-                $"Recovery attempts: {value.AttemptCount}",
-                "Recovery first/last attempt: " + (value.FirstAttemptAt?.ToLocalTime().ToString("HH:mm:ss.fff") ?? "None") + " / " + (value.LastAttemptAt?.ToLocalTime().ToString("HH:mm:ss.fff") ?? "None"),
-                "Recovery duration: " + (value.ReconnectDuration?.TotalMilliseconds.ToString("F0") ?? "None") + " ms",
-                "Recovery failure: " + (string.IsNullOrWhiteSpace(value.LastFailureReason) ? "None" : value.LastFailureReason),
-                "Recovery result: " + (string.IsNullOrWhiteSpace(value.LastResult) ? "None" : value.LastResult)});
+                "Recovery selection mode: " + (recovery.UsesSystemDefault ? "System default" : "Explicit endpoint ID"),
+                "Recovery requested endpoint ID: " + recovery.RequestedEndpointId,
+                "Recovery previous/new resolved IDs: " + (recovery.PreviousResolvedEndpointId ?? "None") + " / " + (recovery.ResolvedEndpointId ?? "None"),
+                "Recovery notification: " + (string.IsNullOrWhiteSpace(recovery.LastNotification) ? "None" : recovery.LastNotification),
+                "Recovery notification endpoint ID: " + (recovery.NotificationEndpointId ?? "None"),
+                $"Recovery generation/state: {recovery.Generation} / {recovery.State}",
+                $"Recovery attempts: {recovery.AttemptCount}",
+                "Recovery first/last attempt: " + (recovery.FirstAttemptAt?.ToLocalTime().ToString("HH:mm:ss.fff") ?? "None") + " / " + (recovery.LastAttemptAt?.ToLocalTime().ToString("HH:mm:ss.fff") ?? "None"),
+                "Recovery duration: " + (recovery.ReconnectDuration?.TotalMilliseconds.ToString("F0") ?? "None") + " ms",
+                "Recovery failure: " + (string.IsNullOrWhiteSpace(recovery.LastFailureReason) ? "None" : recovery.LastFailureReason),
+                "Recovery result: " + (string.IsNullOrWhiteSpace(recovery.LastResult) ? "None" : recovery.LastResult)});
         }
 
         // Lines are joined with the platform newline, so the output has no trailing newline.
@@ -144,9 +143,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
     private static string FormatTranscriptionDiagnostics(AudioTranscriptionSnapshot snapshot)
     {
-        // The array size is fixed at 14 and must match the number of initializer entries, or the
-        // code will not compile.
-        string[] value = new string[14]
+        string[] lines =
         {
             "Source: " + snapshot.SourceLabel,
             "Provider: " + snapshot.ProviderName,
@@ -163,7 +160,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             "Last provider event: " + (string.IsNullOrWhiteSpace(snapshot.Metrics.LastProviderEvent) ? "None" : snapshot.Metrics.LastProviderEvent),
             "Last error: " + (string.IsNullOrWhiteSpace(snapshot.Metrics.LastError) ? "None" : snapshot.Metrics.LastError)
         };
-        return string.Join(Environment.NewLine, value);
+        return string.Join(Environment.NewLine, lines);
     }
 
     private static string DescribeDefaultDevice(AudioEndpointDevice? defaultDevice)
@@ -188,7 +185,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
     /// </summary>
     private static AudioSource ParseAudioSource(string value)
     {
-        if (!(value == "USER_MICROPHONE"))
+        if (value != "USER_MICROPHONE")
         {
             return AudioSource.Unknown;
         }

@@ -50,7 +50,7 @@ public sealed partial class MeetingModeViewModel : ObservableObject
             OnPropertyChanged(nameof(HasNoMeetingHistorySessions));
             // HistoryStatus is cleared on every successful load, including an empty list, so an
             // earlier load or delete error message does not linger after a later success.
-            HistoryStatus = sessions.Count == 0 ? string.Empty : string.Empty;
+            HistoryStatus = string.Empty;
         }
         catch (Exception exception)
         {
@@ -447,9 +447,9 @@ public sealed partial class MeetingModeViewModel : ObservableObject
 
     private IReadOnlyList<(string Name, string State, string Detail)> GetReadinessItems()
     {
-        var profile = _profileReadinessEvaluator.Evaluate(SelectedProfile);
-        var profileReadiness = (profile.State,
-            SelectedProfile is null ? profile.Detail : $"{SelectedProfile.DisplayName}. {profile.Detail}");
+        var readiness = _profileReadinessEvaluator.Evaluate(SelectedProfile);
+        var profileReadiness = (readiness.State,
+            Detail: SelectedProfile is null ? readiness.Detail : $"{SelectedProfile.DisplayName}. {readiness.Detail}");
         var output = DescribeDeviceReadiness(SelectedMeetingAudioDevice, _hasDefaultMeetingAudioDevice,
             "Choose an output device in Settings.");
         var microphone = DescribeDeviceReadiness(SelectedMicrophoneDevice, _hasDefaultMicrophoneDevice,
@@ -458,12 +458,12 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         // mode.
         var hasAzureSpeech = !string.IsNullOrWhiteSpace(EffectiveSpeechKey) &&
             (!string.IsNullOrWhiteSpace(SpeechRegion) || !string.IsNullOrWhiteSpace(SpeechEndpoint));
-        var speech = !IsLiveMode || hasAzureSpeech
+        (string State, string Detail) speech = !IsLiveMode || hasAzureSpeech
             ? ("Ready", IsLiveMode ? "Azure Speech is configured." : "Not required for this mode.")
             : ("Not configured", "Add an Azure Speech key and region or endpoint in Settings.");
         var hasAi = SelectedSimulationMode == "Manual" ||
             _answerProvider is not IConfigurableAnswerGenerationProvider provider || provider.CurrentConfiguration.HasApiKey;
-        var ai = hasAi
+        (string State, string Detail) ai = hasAi
             ? ("Ready", "AI answer fallback is configured.")
             : ("Not configured", "Add an OpenAI API key in Settings.");
 
@@ -471,9 +471,9 @@ public sealed partial class MeetingModeViewModel : ObservableObject
         [
             ("Meeting audio", output.State, output.Detail),
             ("Microphone", microphone.State, microphone.Detail),
-            ("Speech recognition", speech.Item1, speech.Item2),
-            ("AI answers", ai.Item1, ai.Item2),
-            ("Interview profile", profileReadiness.State, profileReadiness.Item2)
+            ("Speech recognition", speech.State, speech.Detail),
+            ("AI answers", ai.State, ai.Detail),
+            ("Interview profile", profileReadiness.State, profileReadiness.Detail)
         ];
     }
 
