@@ -9,7 +9,7 @@ using System.Text.Json;
 namespace MeetingQuestionAssistant.Infrastructure.AI;
 
 /// <summary>
-/// Streams Phase 6 answer scripts from OpenAI using the official Responses API.
+/// Streams answer scripts from OpenAI using the official Responses API.
 /// </summary>
 public sealed class OpenAiResponsesAnswerProvider :
     IAnswerGenerationProvider,
